@@ -1,0 +1,358 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Websocket.Client;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Serilog;
+using Serilog.Core;
+using Serilog.Events;
+using ChatManagerShared;
+using System.Net.Http;
+using RabbitMQ.Client;
+using RabbitMQ.Client.Events;
+
+namespace BrataVel
+{
+    public partial class Program
+    {
+        /// <summary>
+        /// Routes one queued message by Source. "Campaign" goes to the outbox, "BotpressCloud" is a
+        /// chatbot reply turned into plain WhatsApp messages, and anything else is an agent reply
+        /// sent directly. Every failure is caught and only logged, so one bad message never stops
+        /// the consumer.
+        /// </summary>
+        public static async Task ProcessMessage(RabbitMsg msg)
+        {
+            // stepd holds the last step reached, so the error log shows roughly how far the
+            // message got before failing. Steps 4 and 9 to 12 are never set, and all chatbot and
+            // agent sending is logged as step 8 except the attachment loop (13).
+            var stepd = 0;
+            try
+            {
+                stepd = 1;
+                List<RabbitMsg> Messages = new List<RabbitMsg>();
+                stepd = 2;
+                var RabbitMessage = msg;
+                stepd = 3;
+                var data = RabbitMessage.Data;
+                var detail = RabbitMessage.Detail;
+                var contact = RabbitMessage.Contact;
+                stepd = 5;
+                List<string> ArrMsg = new List<string>() { detail.Body };
+                List<IdNama> To = new List<IdNama>() { new IdNama(RabbitMessage.ToId, RabbitMessage.ToName) };
+                List<ObsalinFile> Attachments = new List<ObsalinFile>();
+                var Thumbnail = "";
+                stepd = 6;
+                var media = new List<string>();
+                // Attachment is a JSON array of UploadFile. Each entry becomes a full URL under
+                // BaseUrl + "file/", and a missing or empty original name is replaced by the
+                // placeholder marker.
+                if (!string.IsNullOrEmpty(data.Attachment))
+                {
+                    stepd = 7;
+                    var Attachs = JsonConvert.DeserializeObject<UploadFile[]>(data.Attachment);
+                    foreach (var a in Attachs)
+                    {
+                        Attachments.Add(new ObsalinFile()
+                        {
+                            Filename = ChatM.Cfg.BaseUrl + "file/" + a.Filename,
+                            Caption = "",
+                            Name = a.OriginalName != null && a.OriginalName != "" ? a.OriginalName : "[-|<=WhatsApp=>|-]"
+                        });
+                        // media keeps the display names in the same order as Attachments and is
+                        // used as the tracking text for each file.
+                        media.Add(a.OriginalName != null && a.OriginalName != "" ? a.OriginalName : "[-|<=WhatsApp=>|-]");
+                    }
+                }
+
+                stepd = 8;
+                if (RabbitMessage.Source == "Campaign")
+                {
+                    // For campaigns the outbox does the sending. Here only tracking records are
+                    // added: one for the body and one per attachment name.
+                    Outbox.AddMessage(To, ArrMsg, Attachments, false, data.Id, detail.Id, detail.ProcessBy);
+                    ChatM.ListPsnRbtWa.Add(new ListRabbit()
+                    {
+                        IdTo = RabbitMessage.ToId,
+                        IdFrom = RabbitMessage.Detail.ProcessBy.ToString(),
+                        IdAgent = (RabbitMessage.Detail.Note == null ? "0" : RabbitMessage.Detail.Note),
+                        IdPesan = data.Id,
+                        Pesan = detail.Body,
+                        dariCRM = (RabbitMessage.Source == "OutboxCRM")
+                    });
+                    if (media.Count() > 0)
+                    {
+                        foreach (var m in media)
+                        {
+                            ChatM.ListPsnRbtWa.Add(new ListRabbit()
+                            {
+                                IdTo = RabbitMessage.ToId,
+                                IdFrom = RabbitMessage.Detail.ProcessBy.ToString(),
+                                IdAgent = (RabbitMessage.Detail.Note == null ? "0" : RabbitMessage.Detail.Note),
+                                IdPesan = data.Id,
+                                Pesan = m,
+                                dariCRM = (RabbitMessage.Source == "OutboxCRM")
+                            });
+                        }
+                    }
+                }
+                else if (RabbitMessage.Source == "BotpressCloud")
+                {
+                    // Data.Body holds the chatbot webhook JSON. If it deserializes to null or has
+                    // no payload, nothing is sent.
+                    var ret = JsonConvert.DeserializeObject<ChatM.BotCloudWebhook>(RabbitMessage.Data.Body);
+                    if (ret != null)
+                    {
+                        if (ret.payload != null)
+                        {
+                            var acc = Program.Account;
+                            switch (ret.type)
+                            {
+                                case "image":
+                                    {
+                                        var image_url = ret.payload.imageUrl;
+                                        if (image_url != null)
+                                        {
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), ret.payload.imageUrl.ToString(), RabbitMessage.ToId, "", "image");
+                                        }
+                                    }
+                                    break;
+                                case "audio":
+                                    {
+                                        var audio_url = ret.payload.audioUrl;
+                                        if (audio_url != null)
+                                        {
+                                            // The extension is the text after the last dot, so
+                                            // ".../voice.ogg" gives "ogg". A URL with no dot
+                                            // yields the whole string.
+                                            string audioName = ret.payload.audioUrl.ToString();
+                                            var ext = audioName.Split('.');
+                                            var extensionFile = ext[ext.Length - 1];
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), ret.payload.audioUrl.ToString(), RabbitMessage.ToId, "", extensionFile);
+                                        }
+                                    }
+                                    break;
+                                case "video":
+                                    {
+                                        var url = ret.payload.videoUrl;
+                                        if (url != null)
+                                        {
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), ret.payload.videoUrl.ToString(), RabbitMessage.ToId, "", "video");
+                                        }
+                                    }
+                                    break;
+                                case "file":
+                                    {
+                                        var url = ret.payload.fileUrl;
+                                        if (url != null)
+                                        {
+                                            var title = ret.payload.title;
+                                            if (title != null)
+                                            {
+                                                string fileTitle = ret.payload.title.ToString();
+                                                var ext = fileTitle.Split('.');
+                                                var extensionFile = ext[ext.Length - 1];
+                                                // For a title "report.pdf", the type is "pdf" and
+                                                // the name sent is "report", the text before the
+                                                // first ".pdf".
+                                                await Program.sendMessage(detail.ProcessBy.ToString(), ret.payload.fileUrl.ToString(), RabbitMessage.ToId, "", extensionFile, fileTitle.Split($".{extensionFile}")[0]);
+                                            }
+                                        }
+                                    }
+                                    break;
+                                case "carousel":
+                                    // Each item becomes "- title\nsubtitle\nimageUrl\n", with
+                                    // items separated by an extra newline. Two items give "-
+                                    // A\nsa\nu1\n\n- B\nsb\nu2\n".
+                                    if (ret.payload.items != null)
+                                    {
+                                        var resp = "";
+                                        var resp_res = "";
+                                        foreach (var d in ret.payload.items)
+                                        {
+                                            resp_res = "- " + d.title.ToString() + "\n" + d.subtitle.ToString() + "\n" + d.imageUrl.ToString() + "\n";
+                                            resp = resp + (resp == "" ? resp_res : "\n" + resp_res);
+                                        }
+
+                                        if (resp != "")
+                                        {
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), $"{acc.BotName}: \n{resp}", RabbitMessage.ToId, "", "text");
+                                        }
+                                    }
+                                    break;
+                                case "card":
+                                    {
+                                        var image_url = ret.payload.imageUrl;
+                                        if (image_url != null)
+                                        {
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), ret.payload.imageUrl.ToString(), RabbitMessage.ToId, "", "image");
+                                        }
+                                    }
+                                    break;
+                                case "location":
+                                    {
+                                        var addr = ret.payload.address;
+                                        var latt = ret.payload.latitude;
+                                        var longg = ret.payload.longitude;
+                                        if ((addr != null) && (latt != null) && (longg != null))
+                                        {
+                                            // The address is required to be present but only
+                                            // latitude and longitude go into the link, at zoom 20.
+                                            string resp_res = string.Format("https://maps.google.com/maps?q={0},{1}&z=20", ret.payload.latitude.ToString(), ret.payload.longitude.ToString());
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), $"{acc.BotName}: {resp_res}", RabbitMessage.ToId, "", "text");
+                                        }
+                                    }
+                                    break;
+                                case "choice":
+                                    if (ret.payload.options != null)
+                                    {
+                                        var resp = "";
+                                        var resp_res = "";
+                                        foreach (var d in ret.payload.options)
+                                        {
+                                            // Each option becomes "- label" plus an indented
+                                            // instruction to type the value, and lines are joined
+                                            // by single newlines. The result follows the prompt
+                                            // text, prefixed with the bot name.
+                                            resp_res = "- " + d.label.ToString() + "\n" + $"    ketik \"{d.value.ToString()}\"";
+                                            resp = resp + (resp == "" ? resp_res : "\n" + resp_res);
+                                        }
+                                        if (resp != "")
+                                        {
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + ret.payload.text.ToString() + "\n" + resp, RabbitMessage.ToId, "", "text");
+                                        }
+                                    }
+                                    break;
+                                case "dropdown":
+                                    if (ret.payload.options != null)
+                                    {
+                                        var resp = "";
+                                        var resp_res = "";
+                                        foreach (var d in ret.payload.options)
+                                        {
+                                            // Uses the same format as "choice", so both kinds of
+                                            // menu read the same to the contact.
+                                            resp_res = "- " + d.label.ToString() + "\n" + $"    ketik \"{d.value.ToString()}\"";
+                                            resp = resp + (resp == "" ? resp_res : "\n" + resp_res);
+                                        }
+                                        if (resp != "")
+                                        {
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + ret.payload.text.ToString() + "\n" + resp, RabbitMessage.ToId, "", "text");
+                                        }
+                                    }
+                                    break;
+                                case "text":
+                                    if (ret.payload.text != null)
+                                    {
+                                        await Program.sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + ret.payload.text.ToString(), RabbitMessage.ToId, "", "text");
+                                    }
+                                    break;
+                                default:
+                                    // Unknown payload types are logged and nothing is sent to the
+                                    // contact.
+                                    Serilog.Log.Warning("ProcessMessage -> BotpressCloud -> " + ret.type + " not found in case");
+                                    break;
+                            }
+                        }
+                    }
+                }
+                else
+                {
+                    // An agent location comes as "lat[-{=||=}-]long" and is replaced by a map link
+                    // at zoom 21. For example, "-6.2[-{=||=}-]106.8" becomes q=-6.2,106.8. The
+                    // body needs both parts.
+                    if (detail.Body.Contains("[-{=||=}-]"))
+                    {
+                        var strbody = detail.Body.Split("[-{=||=}-]");
+                        if (strbody.Length > 0)
+                        {
+                            Thumbnail = $"https://maps.google.com/maps?q={strbody[0]},{strbody[1]}&z=21";
+                        }
+                    }
+                    // When the body became a map link, the separator is appended to IdAgent so the
+                    // tracking record can be told apart from plain text.
+                    if (detail.Body != "") ChatM.ListPsnRbtWa.Add(new ListRabbit()
+                    {
+                        IdTo = RabbitMessage.ToId,
+                        IdFrom = RabbitMessage.Detail.ProcessBy.ToString(),
+                        IdAgent = (RabbitMessage.Detail.Note == null ? "0" : (Thumbnail != "" ? RabbitMessage.Detail.Note + "[-{=||=}-]" : RabbitMessage.Detail.Note)),
+                        IdPesan = data.Id,
+                        Pesan = (detail.Body == "" ? media.FirstOrDefault() : (Thumbnail != "" ? Thumbnail : detail.Body)),
+                        dariCRM = (RabbitMessage.Source == "OutboxCRM")
+                    });
+
+                    if (media.Count > 0) media.Remove(media.FirstOrDefault());
+
+                    if (detail.Body != "")
+                    {
+                        await Program.sendMessage(detail.ProcessBy.ToString(), (Thumbnail != "" ? Thumbnail : detail.Body), RabbitMessage.ToId, "", "text", null, 0, 0, data.Name, data.Desc);
+                    }
+                    // Clearing the body means the attachment block below runs whenever there are
+                    // attachments, after any text has been sent.
+                    detail.Body = "";
+
+                    if ((Attachments.Count() > 0 && detail.Body == ""))
+                    {
+                        // Only one tracking record with the placeholder marker is added for the
+                        // whole batch of attachments, not one per file.
+                        ChatM.ListPsnRbtWa.Add(new ListRabbit()
+                        {
+                            IdTo = RabbitMessage.ToId,
+                            IdFrom = RabbitMessage.Detail.ProcessBy.ToString(),
+                            IdAgent = (RabbitMessage.Detail.Note == null ? "0" : RabbitMessage.Detail.Note),
+                            IdPesan = data.Id,
+                            Pesan = "[-|<=WhatsApp=>|-]",
+                            dariCRM = (RabbitMessage.Source == "OutboxCRM")
+                        });
+
+                        stepd = 13;
+                        foreach (var a in Attachments)
+                        {
+                            // The type comes from the text after the last dot of the full URL. The
+                            // check is case-sensitive, so "JPG" or "MP4" fall through and are sent
+                            // as documents with that extension as the type.
+                            var ext = a.Filename.Split('.');
+                            if (ext.Length > 0)
+                            {
+                                var extensionFile = ext[ext.Length - 1];
+                                if (extensionFile == "png" || extensionFile == "jpg" || extensionFile == "jpeg")
+                                {
+                                    await Program.sendMessage(detail.ProcessBy.ToString(), a.Filename, RabbitMessage.ToId, a.Caption, "image", null, 0, 0, data.Name, data.Desc);
+                                }
+                                else if (extensionFile == "mp4")
+                                {
+                                    // The video name is Name cut at the first ".mp4", so
+                                    // "clip.mp4" is sent as "clip".
+                                    await Program.sendMessage(detail.ProcessBy.ToString(), a.Filename, RabbitMessage.ToId, a.Caption, "video", a.Name.Split($".{extensionFile}")[0], 0, 0, data.Name, data.Desc);
+                                }
+                                else
+                                {
+                                    // The placeholder name means there was no original name, so
+                                    // the URL up to the extension is used as the file name
+                                    // instead.
+                                    if (a.Name == "[-|<=WhatsApp=>|-]")
+                                    {
+                                        await Program.sendMessage(detail.ProcessBy.ToString(), a.Filename, RabbitMessage.ToId, a.Caption, extensionFile, a.Filename.Split($".{extensionFile}")[0], 0, 0, data.Name, data.Desc);
+                                    }
+                                    else
+                                    {
+                                        await Program.sendMessage(detail.ProcessBy.ToString(), a.Filename, RabbitMessage.ToId, a.Caption, extensionFile, a.Name, 0, 0, data.Name, data.Desc);
+                                    }
+                                }
+                            }
+                        }
+                    }
+
+                }
+            }
+            catch (Exception ex)
+            {
+                // Only the exception message is logged, with no stack trace, and the queued
+                // message is not retried here.
+                Serilog.Log.Error($"ProcessMessage step {stepd}: {ex.Message}");
+            }
+        }
+    }
+}
