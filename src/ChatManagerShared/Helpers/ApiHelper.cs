@@ -1,4 +1,5 @@
-using System.Net.Http.Json;
+using System.Text;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Serilog;
 
@@ -19,7 +20,8 @@ namespace ChatManagerShared.Helpers
         {
             try
             {
-                var response = await Http.PostAsJsonAsync(ChatM.Cfg.BaseUrl + path, new { Base64 = base64, MimeType = mimeType, Name = name });
+                var upload = JsonConvert.SerializeObject(new { Base64 = base64, MimeType = mimeType, Name = name });
+                var response = await Http.PostAsync(ChatM.Cfg.BaseUrl + path, new StringContent(upload, Encoding.UTF8, "application/json"));
                 var body = await response.Content.ReadAsStringAsync();
                 if (response.IsSuccessStatusCode) return body;
                 string message;
