@@ -111,6 +111,7 @@ namespace BrataVel
                     // each case appends the marker and the quoted StanzaId. For example, "ABC"
                     // becomes "ABC[-|<=IdAlias=>|-]XYZ".
                     Data.BodyText = message.key.id;
+                    Data.BodyHtml = "";
 
                     #region Detail
                     //Detail
@@ -751,8 +752,8 @@ namespace BrataVel
                                         #endregion
 
                                         #region "Get Total_amount"
-                                        double amountV = JDetail.order.total_amount.value;
-                                        double AoffsetV = JDetail.order.total_amount.offset;
+                                        double amountV = JDetail.total_amount.value;
+                                        double AoffsetV = JDetail.total_amount.offset;
                                         double amount = amountV / AoffsetV;
 
                                         msgOrder.Add("total_harga", amount);
@@ -873,7 +874,6 @@ namespace BrataVel
                             break;
                     }
 
-                    Data.BodyHtml = "";
                     #endregion
 
                     Data.Attachment = "[]";
