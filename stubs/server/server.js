@@ -60,7 +60,7 @@ function echoOf(s) {
   else {
     messageType = s.type === 'image' ? 'imageMessage' : s.type === 'video' ? 'videoMessage' : 'documentMessage';
     message[messageType] = { url: s.message, caption: s.caption || null, mimetype: s.mimetype };
-    if (messageType === 'documentMessage') message[messageType].fileName = `${s.filename || 'file'}.${s.type}`;
+    if (messageType === 'documentMessage') message[messageType].fileName = (s.filename || 'file').endsWith(`.${s.type}`) ? s.filename : `${s.filename || 'file'}.${s.type}`;
   }
   const jid = jidOf(s.to);
   return { id: jid, messageType, pushName: account.user.name, key: { id: s.key, remoteJid: jid, fromMe: true, participant: null }, message };
