@@ -81,7 +81,7 @@ const routes = {
     const to = String(body.to || '');
     if (!/^\d+(@s\.whatsapp\.net)?$/.test(to) && !/^[\d-]+@g\.us$/.test(to))
       return send(res, 400, { status: false, message: `Recipient ${to} is neither a phone number nor a group` });
-    const s = { ...body, key: crypto.randomBytes(10).toString('hex').toUpperCase() };
+    const s = { ...body, key: crypto.randomBytes(10).toString('hex').toUpperCase(), at: new Date().toISOString() };
     if (body.type !== 'text') {
       try { s.mimetype = (await fetchBytes(body.message)).mimetype; } catch (e) {
         return send(res, 400, { status: false, message: `Cannot fetch ${body.message}: ${e.message}` });
