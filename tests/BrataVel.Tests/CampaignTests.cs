@@ -27,7 +27,7 @@ public class CampaignTests(Worker worker)
     public void CampaignMessageWaitsInTheOutboxThenIsSent()
     {
         var to = Worker.Phone();
-        var file = Worker.Upload("image/png", "promo.png", Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg=="));
+        var file = Worker.Upload("image/png", "promo.png", Worker.Png);
         worker.Publish(new RabbitMsg
         {
             Cmd = "Message", Source = "Campaign", ToId = to, ToName = "Budi",

@@ -8,8 +8,6 @@ namespace BrataVel.Tests;
 [Collection("worker")]
 public class ContactMessageTests(Worker worker)
 {
-    private static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
-
     private static string DataUrl(string mime, byte[] bytes) => $"data:{mime};base64,{Convert.ToBase64String(bytes)}";
 
     private RabbitMsg Send(string chat, string type, object message, string participant = null)
@@ -58,12 +56,12 @@ public class ContactMessageTests(Worker worker)
     [Fact]
     public void MediaIsUploadedOrReplacedByItsPlaceholder()
     {
-        var image = Send(Worker.Phone(), "imageMessage", new { imageMessage = new { url = DataUrl("image/png", Png), mimetype = "image/png", caption = "foto" } });
+        var image = Send(Worker.Phone(), "imageMessage", new { imageMessage = new { url = DataUrl("image/png", Worker.Png), mimetype = "image/png", caption = "foto" } });
         var uploaded = JObject.Parse(image.Detail.Body);
         Assert.Equal((3, "foto"), (image.Detail.BodyType, image.Data.Body));
-        Assert.Equal(Png, Worker.Stub.GetByteArrayAsync("file/" + uploaded["Filename"]).Result);
+        Assert.Equal(Worker.Png, Worker.Stub.GetByteArrayAsync("file/" + uploaded["Filename"]).Result);
 
-        var document = Send(Worker.Phone(), "documentMessage", new { documentMessage = new { url = DataUrl("application/pdf", Png), mimetype = "application/pdf", fileName = "invoice.pdf" } });
+        var document = Send(Worker.Phone(), "documentMessage", new { documentMessage = new { url = DataUrl("application/pdf", Worker.Png), mimetype = "application/pdf", fileName = "invoice.pdf" } });
         Assert.Equal((5, "invoice.pdf"), (document.Detail.BodyType, (string)JObject.Parse(document.Detail.Body)["OriginalName"]));
 
         var gone = Send(Worker.Phone(), "imageMessage", new { imageMessage = new { mimetype = "image/jpeg" } });

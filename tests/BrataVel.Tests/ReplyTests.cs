@@ -8,8 +8,6 @@ namespace BrataVel.Tests;
 [Collection("worker")]
 public class ReplyTests(Worker worker)
 {
-    private static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
-
     /// <summary>A reply as the web publishes it on the worker's queue, by agent 42 of account 1.</summary>
     private static RabbitMsg Reply(string to, long id, string body, object attachments = null, string source = "OutboxCRM", string data = null) => new()
     {
@@ -25,7 +23,7 @@ public class ReplyTests(Worker worker)
     public void AgentReplyWithAttachmentIsSentThenRecordedAsSuccess()
     {
         var to = Worker.Phone();
-        var file = Worker.Upload("image/png", "photo.png", Png);
+        var file = Worker.Upload("image/png", "photo.png", Worker.Png);
         worker.Publish(Reply(to, 7001, "Ini fotonya", new[] { new { Filename = file, OriginalName = "photo.png" } }));
 
         var sent = Worker.WaitSent(to, 2);
@@ -43,7 +41,7 @@ public class ReplyTests(Worker worker)
     {
         var to = Worker.Phone();
         var choice = new { type = "choice", payload = new { text = "Pilih warna", options = new[] { new { label = "Merah", value = "1" }, new { label = "Biru", value = "2" } } } };
-        var image = new { type = "image", payload = new { imageUrl = ChatM.Cfg.BaseUrl + "file/" + Worker.Upload("image/png", "menu.png", Png) } };
+        var image = new { type = "image", payload = new { imageUrl = ChatM.Cfg.BaseUrl + "file/" + Worker.Upload("image/png", "menu.png", Worker.Png) } };
         worker.Publish(Reply(to, 7002, "", source: "BotpressCloud", data: JsonConvert.SerializeObject(choice)));
         worker.Publish(Reply(to, 7002, "", source: "BotpressCloud", data: JsonConvert.SerializeObject(image)));
 
@@ -67,8 +65,8 @@ public class ReplyTests(Worker worker)
     public void LocationBecomesAMapLinkAndFilesAreTypedByExtension()
     {
         var to = Worker.Phone();
-        var clip = Worker.Upload("video/mp4", "clip.mp4", Png);
-        var report = Worker.Upload("application/pdf", "report.pdf", Png);
+        var clip = Worker.Upload("video/mp4", "clip.mp4", Worker.Png);
+        var report = Worker.Upload("application/pdf", "report.pdf", Worker.Png);
         worker.Publish(Reply(to, 7004, "-6.2[-{=||=}-]106.8", new[] { new { Filename = clip, OriginalName = "clip.mp4" }, new { Filename = report, OriginalName = "" } }));
 
         var sent = Worker.WaitSent(to, 3);

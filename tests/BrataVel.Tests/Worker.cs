@@ -22,6 +22,7 @@ public class Worker : IDisposable
     public static readonly HttpClient Stub = new() { BaseAddress = new Uri(ChatM.Cfg.BaseUrl) };
     public static readonly string WebQueue = ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain;
     public static readonly string WorkerQueue = "WhatsApp-" + ChatM.Cfg.Rabbit_Domain + "-1";
+    public static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
     public readonly ConcurrentQueue<RabbitMsg> Records = new();
     private readonly IConnection _connection;
     private readonly IModel _channel;
