@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
+using System.Text;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Serilog;
 
@@ -32,13 +33,15 @@ namespace ChatManagerShared
             _password = password;
         }
 
+        private static StringContent Json(object body) => new(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+
         public async Task<Result> BotInit()
         {
             if (!string.Equals(_engine, "Botpress", StringComparison.OrdinalIgnoreCase))
                 return new Result { IsError = true, ErrMsg = $"Bot engine '{_engine}' is not supported" };
             try
             {
-                var response = await Http.PostAsJsonAsync(_endpoint + "/api/v1/auth/login/basic/default", new { email = _username, password = _password });
+                var response = await Http.PostAsync(_endpoint + "/api/v1/auth/login/basic/default", Json(new { email = _username, password = _password }));
                 var body = JObject.Parse(await response.Content.ReadAsStringAsync());
                 if (!response.IsSuccessStatusCode)
                     return new Result { IsError = true, ErrMsg = $"Bot {_name} sign-in refused: {body["message"]}" };
@@ -57,7 +60,7 @@ namespace ChatManagerShared
             var answers = new List<string>();
             var request = new HttpRequestMessage(HttpMethod.Post, $"{_endpoint}/api/v1/bots/{_name}/converse/{Uri.EscapeDataString(senderId)}/secured")
             {
-                Content = JsonContent.Create(new { type, text })
+                Content = Json(new { type, text })
             };
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
             var response = await Http.SendAsync(request);
