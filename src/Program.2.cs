@@ -536,9 +536,8 @@ namespace BrataVel
                                 Dictionary<string, object?> MsgLokasi = new Dictionary<string, object?>();
                                 MsgLokasi.Add("lat", message.message.locationMessage.degreesLatitude);
                                 MsgLokasi.Add("lng", message.message.locationMessage.degreesLongitude);
-                                // Only the address is stored under "loc". The name is used only in
-                                // the condition.
-                                MsgLokasi.Add("loc", (message.message.locationMessage.name + " - " + message.message.locationMessage.address) != null ? message.message.locationMessage.address : "");
+                                // Only the address is stored under "loc", or "" when there is none.
+                                MsgLokasi.Add("loc", message.message.locationMessage.address != null ? message.message.locationMessage.address : "");
                                 // The thumbnail, if present, is uploaded as a JPEG named after the
                                 // message key id, and the upload result is stored under "file".
                                 // With no thumbnail, "file" is null.

@@ -581,9 +581,8 @@ namespace BrataVel
                                 var MsgLokasi = new Dictionary<string, dynamic>();
                                 MsgLokasi.Add("lat", locMsg.degreesLatitude);
                                 MsgLokasi.Add("lng", locMsg.degreesLongitude);
-                                // String.Concat never returns null, so "loc" always takes the
-                                // address value.
-                                MsgLokasi.Add("loc", String.Concat(locMsg.name, " - ", locMsg.address) != null ? locMsg.address : "");
+                                // Only the address is stored under "loc", or "" when there is none.
+                                MsgLokasi.Add("loc", locMsg.address != null ? locMsg.address : "");
 
                                 // The thumbnail is uploaded under the message key id, and the
                                 // returned string is stored as "file". When there is no thumbnail,
@@ -1005,7 +1004,7 @@ namespace BrataVel
                     LstQueue.SenderName = message.pushName;
                     // ToId falls back to the recipient key hash or the message token, and is
                     // overwritten below when the account has a known user.
-                    LstQueue.ToId = message.message.messageContextInfo != null ? message.message.messageContextInfo.deviceListMetadata.recipientKeyHash : message.token; //token order
+                    LstQueue.ToId = message.message.messageContextInfo?.deviceListMetadata != null ? message.message.messageContextInfo.deviceListMetadata.recipientKeyHash : message.token; //token order
                     LstQueue.ToName = "";
                     LstQueue.Data = Data;
                     LstQueue.Detail = Detail;

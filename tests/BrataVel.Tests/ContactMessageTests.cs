@@ -27,6 +27,9 @@ public class ContactMessageTests(Worker worker)
         Assert.Equal(Program._lstUser["1"].user.id.Split(':')[0], record.ToId);
         Assert.Equal(("saya mau pesan", 1, 1), (record.Detail.Body, record.Detail.BodyType, record.Detail.Status));
         Assert.Equal(("WhatsApp", 1L, "Budi"), (record.Data.ChannelNm, record.Detail.ProcessBy, record.Contact.Name));
+
+        var withContext = Send(chat, "conversation", new { conversation = "masih ada?", messageContextInfo = new { } });
+        Assert.Equal(("masih ada?", record.ToId), (withContext.Detail.Body, withContext.ToId));
     }
 
     [Fact]
