@@ -311,17 +311,16 @@ namespace BrataVel
                         foreach (var a in Attachments)
                         {
                             // The type comes from the text after the last dot of the full URL. The
-                            // check is case-sensitive, so "JPG" or "MP4" fall through and are sent
-                            // as documents with that extension as the type.
+                            // check ignores case, so "JPG" is sent as an image and "MP4" as a video.
                             var ext = a.Filename.Split('.');
                             if (ext.Length > 0)
                             {
                                 var extensionFile = ext[ext.Length - 1];
-                                if (extensionFile == "png" || extensionFile == "jpg" || extensionFile == "jpeg")
+                                if (extensionFile.ToLowerInvariant() is "png" or "jpg" or "jpeg")
                                 {
                                     await Program.sendMessage(detail.ProcessBy.ToString(), a.Filename, RabbitMessage.ToId, a.Caption, "image", null, 0, 0, data.Name, data.Desc);
                                 }
-                                else if (extensionFile == "mp4")
+                                else if (extensionFile.ToLowerInvariant() == "mp4")
                                 {
                                     // The video name is Name cut at the first ".mp4", so
                                     // "clip.mp4" is sent as "clip".

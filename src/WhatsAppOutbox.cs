@@ -24,7 +24,8 @@ namespace BrataVel
         /// <summary>
         /// The heap dequeues the smallest priority first. Urgent items take 1, 2, 3… from
         /// NextPriority, while normal items use their generated id, so urgent items come out first
-        /// as long as the ids are larger.
+        /// as long as the ids are larger. The consumer enqueues while the timer dequeues, so every
+        /// change, read of the first item and save of the heap happens under a lock on it.
         /// </summary>
         private readonly IPriorityQueue<Outbox, long> LstOutbox = new BinaryHeap<Outbox, long>();
         private bool IsStopped = false;
@@ -56,8 +57,11 @@ namespace BrataVel
             {
                 var akun = ChatM.Accounts.Where(x => x.Id == idAkun).FirstOrDefault();
                 var Sn = $"{akun.Code}-{akun.Id}";
-                var json = JsonConvert.SerializeObject(LstOutbox, Formatting.Indented);
-                File.WriteAllText(ChatM.PathSessions + Sn + ".obsalin", json);
+                lock (LstOutbox)
+                {
+                    var json = JsonConvert.SerializeObject(LstOutbox, Formatting.Indented);
+                    File.WriteAllText(ChatM.PathSessions + Sn + ".obsalin", json);
+                }
             }
             catch (Exception ex)
             {
@@ -84,7 +88,8 @@ namespace BrataVel
                 Step = 2;
                 int detikOutbox = new RandomGenerator().RandomNumber(IntervalMin, IntervalMax);
                 Step = 3;
-                var outbox = LstOutbox.Peek;
+                Outbox outbox;
+                lock (LstOutbox) outbox = LstOutbox.Peek;
                 if (outbox != null)
                 {
                    Step = 6;
@@ -112,9 +117,9 @@ namespace BrataVel
         }
 
         /// <summary>
-        /// Each recipient becomes one Outbox item that shares the same message and file lists. The
-        /// file is saved after every enqueue, so a failure part way through leaves the earlier
-        /// recipients already queued and saved.
+        /// Each recipient becomes one Outbox item with its own copy of the messages, which its send
+        /// empties, and the same file list. The file is saved after every enqueue, so a failure part
+        /// way through leaves the earlier recipients already queued and saved.
         /// </summary>
         public void AddMessage(List<IdNama> SelectedIds, List<string> LstMessages, List<ObsalinFile> LstFiles, bool IsUrgent, long CampaigId = 0, long CampaignResultId = 0,long SenderAccountId = 0)
         {
@@ -134,9 +139,9 @@ namespace BrataVel
                         Priority = NextPriority;
                     }
                     Step = 4;
-                    var Msg = new Outbox(NewId, NoWa.Id, NoWa.Nama, LstMessages, LstFiles, IsUrgent, Priority, CampaigId,CampaignResultId, SenderAccountId);
+                    var Msg = new Outbox(NewId, NoWa.Id, NoWa.Nama, LstMessages.ToList(), LstFiles, IsUrgent, Priority, CampaigId,CampaignResultId, SenderAccountId);
                     Step = 5;
-                    LstOutbox.Enqueue(Msg, Priority);
+                    lock (LstOutbox) LstOutbox.Enqueue(Msg, Priority);
                     Step = 6;
                     SaveOutboxToSessionFile(SenderAccountId);
                     AdaPerubahan = true;
@@ -165,18 +170,20 @@ namespace BrataVel
                     Step = 2;
                     // The item is removed before it is sent. Each later save therefore writes the
                     // queue without it, and a send that fails is not retried.
-                    var o = LstOutbox.Dequeue();
+                    Outbox o;
+                    lock (LstOutbox) o = LstOutbox.Dequeue();
                     AdaPerubahan = true;
                     Step = 3;
                     if (o != null)
                     {
                         Step = 4;
                         var msg = o.FirstMessage;
-                        // An empty first message is dropped. Because msg is then empty, the text
-                        // loop below is skipped, along with any other messages in the item.
+                        // An empty first message is dropped, and the next one, if any, becomes
+                        // the first, so the other messages and the files are still sent.
                         if (msg == "")
                         {
                            o.Messages.Remove(o.FirstMessage);
+                           msg = o.FirstMessage;
                         }
                         Step = 5;
                         var ToId = o.ToId;
@@ -211,11 +218,11 @@ namespace BrataVel
                                 if (tipes_j.Length != 0)
                                 {
                                     var tipes = tipes_j[tipes_j.Length - 1];
-                                    if (tipes == "png" || tipes == "jpg" || tipes == "jpeg")
+                                    if (tipes.ToLowerInvariant() is "png" or "jpg" or "jpeg")
                                     {
                                         await sendMessage(o.SenderAccountId.ToString(), url, ToId, caption, "image",null, o.CampaigId, o.CampaignResultId);
                                     }
-                                    else if (tipes == "mp4")
+                                    else if (tipes.ToLowerInvariant() == "mp4")
                                     {
                                         // The part of file.Name before ".mp4" is passed as the
                                         // filename.

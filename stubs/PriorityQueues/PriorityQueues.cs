@@ -13,32 +13,31 @@ namespace PriorityQueues
     }
 
     /// <summary>
-    /// Smallest priority first; equal priorities in insertion order. Thread-safe, as the outbox
-    /// enqueues from the consumer and dequeues from its timer. Enumerates in dequeue order.
+    /// Smallest priority first; equal priorities in insertion order. Not thread-safe: its caller
+    /// locks. Enumerates in dequeue order.
     /// </summary>
     public class BinaryHeap<T, TPriority> : IPriorityQueue<T, TPriority>
     {
         private readonly PriorityQueue<T, (TPriority, long)> _queue = new();
         private long _order;
 
-        public int Count { get { lock (_queue) return _queue.Count; } }
+        public int Count => _queue.Count;
 
-        public T Peek { get { lock (_queue) return _queue.TryPeek(out var item, out _) ? item : default; } }
+        public T Peek => _queue.TryPeek(out var item, out _) ? item : default;
 
         public void Enqueue(T item, TPriority priority)
         {
-            lock (_queue) _queue.Enqueue(item, (priority, _order++));
+            _queue.Enqueue(item, (priority, _order++));
         }
 
         public T Dequeue()
         {
-            lock (_queue) return _queue.Dequeue();
+            return _queue.Dequeue();
         }
 
         public IEnumerator<T> GetEnumerator()
         {
-            lock (_queue)
-                return _queue.UnorderedItems.OrderBy(x => x.Priority).Select(x => x.Element).ToList().GetEnumerator();
+            return _queue.UnorderedItems.OrderBy(x => x.Priority).Select(x => x.Element).ToList().GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

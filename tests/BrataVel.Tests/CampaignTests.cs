@@ -80,8 +80,18 @@ public class CampaignTests(Worker worker)
     public async Task FilesFollowTheTextsTypedByExtension()
     {
         var (outbox, sends) = Outbox(60, 60);
-        outbox.AddMessage(new() { new IdNama("620006", "A") }, new() { "katalog" }, Files("clip.mp4", "harga.pdf"), false);
+        outbox.AddMessage(new() { new IdNama("620006", "A") }, new() { "katalog" }, Files("clip.mp4", "harga.pdf", "FOTO.JPG"), false);
         await outbox.ProcessMessage();
-        Assert.Equal(new[] { "620006 text katalog", "620006 video http://files/clip.mp4 clip", "620006 pdf http://files/harga.pdf harga" }, sends);
+        Assert.Equal(new[] { "620006 text katalog", "620006 video http://files/clip.mp4 clip", "620006 pdf http://files/harga.pdf harga", "620006 image http://files/FOTO.JPG" }, sends);
+    }
+
+    [Fact]
+    public async Task NoRecipientLosesItsTexts()
+    {
+        var (outbox, sends) = Outbox(60, 60);
+        outbox.AddMessage(new() { new IdNama("620007", "A"), new IdNama("620008", "B") }, new() { "promo" }, new(), false);
+        outbox.AddMessage(new() { new IdNama("620009", "C") }, new() { "", "isi" }, Files("harga.pdf"), false);
+        for (var i = 0; i < 3; i++) await outbox.ProcessMessage();
+        Assert.Equal(new[] { "620007 text promo", "620008 text promo", "620009 text isi", "620009 pdf http://files/harga.pdf harga" }, sends);
     }
 }

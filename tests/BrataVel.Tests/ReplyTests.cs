@@ -67,12 +67,14 @@ public class ReplyTests(Worker worker)
         var to = Worker.Phone();
         var clip = Worker.Upload("video/mp4", "clip.mp4", Worker.Png);
         var report = Worker.Upload("application/pdf", "report.pdf", Worker.Png);
-        worker.Publish(Reply(to, 7004, "-6.2[-{=||=}-]106.8", new[] { new { Filename = clip, OriginalName = "clip.mp4" }, new { Filename = report, OriginalName = "" } }));
+        var photo = Worker.Upload("application/octet-stream", "FOTO.JPG", Worker.Png);
+        worker.Publish(Reply(to, 7004, "-6.2[-{=||=}-]106.8", new[] { new { Filename = clip, OriginalName = "clip.mp4" }, new { Filename = report, OriginalName = "" }, new { Filename = photo, OriginalName = "FOTO.JPG" } }));
 
-        var sent = Worker.WaitSent(to, 3);
+        var sent = Worker.WaitSent(to, 4);
         Assert.Equal("https://maps.google.com/maps?q=-6.2,106.8&z=21", (string)sent[0]["message"]);
         Assert.Equal(("video", "clip"), ((string)sent[1]["type"], (string)sent[1]["filename"]));
         Assert.Equal(("pdf", ChatM.Cfg.BaseUrl + "file/" + report.Replace(".pdf", "")), ((string)sent[2]["type"], (string)sent[2]["filename"]));
+        Assert.Equal(("image", ChatM.Cfg.BaseUrl + "file/" + photo), ((string)sent[3]["type"], (string)sent[3]["message"]));
         Assert.Equal("42", Success(to, r => r.Detail.Body == (string)sent[0]["message"]).Detail.Note);
     }
 
