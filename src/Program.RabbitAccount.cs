@@ -136,9 +136,9 @@ namespace BrataVel
                         }
                     }
 
-                    // Cases that set no BodyType keep 1 (text). This includes the
+                    // Cases that set no BodyType keep Default (text). This includes the
                     // messageContextInfo case.
-                    Detail.BodyType = 1; //default nya text
+                    Detail.BodyType = (int)BodyType.Default;
                     switch (tipeMsg)
                     {
                         case "extendedTextMessage":
@@ -156,7 +156,7 @@ namespace BrataVel
                             }
                             break;
                         case "editedMessage":
-                            Detail.BodyType = 23;
+                            Detail.BodyType = (int)BodyType.EditedMessage;
                             if (message.message.editedMessage != null)
                             {
                                 var editedMessage = message.message.editedMessage.message.protocolMessage.editedMessage;
@@ -222,7 +222,7 @@ namespace BrataVel
                             Detail.Body = message.message.conversation;
                             break;
                         case "imageMessage":
-                            Detail.BodyType = 3; //Gambar
+                            Detail.BodyType = (int)BodyType.Image;
                             // The caption goes into Data.Body. Detail.Body is reserved for the
                             // uploaded-file result.
                             Data.Body = message.message?.imageMessage?.caption;
@@ -242,7 +242,7 @@ namespace BrataVel
                                 // A result that contains the marker is an error notice, not a
                                 // file. The text after the first marker is compared with the
                                 // storage-limit message. That message alone turns the record into
-                                // type 17 with no body. Any other notice leaves Body unset and
+                                // LimitStorage with no body. Any other notice leaves Body unset and
                                 // keeps the media type.
                                 if (base64Image.Contains("[-|<=obsalin=>|-]"))
                                 {
@@ -251,7 +251,7 @@ namespace BrataVel
 
                                     if(base64Image == "Your storage reached limit. Upgrade your storage limit to upload new Files"){
                                         Detail.Body = null;
-                                        Detail.BodyType = 17;
+                                        Detail.BodyType = (int)BodyType.LimitStorage;
                                     }
                                 } else {
                                     Detail.Body = base64Image;
@@ -271,7 +271,7 @@ namespace BrataVel
                             }
                             break;
                         case "videoMessage":
-                            Detail.BodyType = 4; //Video
+                            Detail.BodyType = (int)BodyType.Video;
                             Data.Body = message.message?.videoMessage?.caption;
                             if (message.message?.videoMessage?.contextInfo != null)
                             {
@@ -291,7 +291,7 @@ namespace BrataVel
 
                                     if(base64Video == "Your storage reached limit. Upgrade your storage limit to upload new Files"){
                                         Detail.Body = null;
-                                        Detail.BodyType = 17;
+                                        Detail.BodyType = (int)BodyType.LimitStorage;
                                     }
                                 } else {
                                     Detail.Body = base64Video;
@@ -311,7 +311,7 @@ namespace BrataVel
                             }
                             break;
                         case "documentMessage":
-                            Detail.BodyType = 5; //Document
+                            Detail.BodyType = (int)BodyType.Document;
                             // Unlike the image and video cases, this reads documentMessage without
                             // a null check. A missing document throws, which the inner catch turns
                             // into an unpublished record.
@@ -333,7 +333,7 @@ namespace BrataVel
 
                                     if(base64Document == "Your storage reached limit. Upgrade your storage limit to upload new Files"){
                                         Detail.Body = null;
-                                        Detail.BodyType = 17;
+                                        Detail.BodyType = (int)BodyType.LimitStorage;
                                     }
                                 } else {
                                     // The upload result is parsed as JSON, and its OriginalName is
@@ -362,7 +362,7 @@ namespace BrataVel
                             }
                             break;
                         case "documentWithCaptionMessage":
-                            Detail.BodyType = 5;
+                            Detail.BodyType = (int)BodyType.Document;
                             if (message.message.documentWithCaptionMessage.message.documentMessage.contextInfo != null)
                             {
                                 if (message.message.documentWithCaptionMessage.message.documentMessage.contextInfo.QuotedMessage != null)
@@ -388,7 +388,7 @@ namespace BrataVel
 
                                     if(base64DocumentCaption == "Your storage reached limit. Upgrade your storage limit to upload new Files"){
                                         Detail.Body = null;
-                                        Detail.BodyType = 17;
+                                        Detail.BodyType = (int)BodyType.LimitStorage;
                                     }
                                 } else {
                                     dynamic dt = JsonConvert.DeserializeObject<object>(base64DocumentCaption);
@@ -410,7 +410,7 @@ namespace BrataVel
                             }
                             break;
                         case "stickerMessage":
-                            Detail.BodyType = 7;
+                            Detail.BodyType = (int)BodyType.Sticker;
                             if (message.message.stickerMessage.contextInfo != null)
                             {
                                 if (message.message.stickerMessage.contextInfo.QuotedMessage != null)
@@ -430,7 +430,7 @@ namespace BrataVel
 
                                     if(base64Sticker == "Your storage reached limit. Upgrade your storage limit to upload new Files"){
                                         Detail.Body = null;
-                                        Detail.BodyType = 17;
+                                        Detail.BodyType = (int)BodyType.LimitStorage;
                                     }
                                 } else {
                                     Detail.Body = base64Sticker;
@@ -452,7 +452,7 @@ namespace BrataVel
                             }
                             break;
                         case "contactMessage":
-                            Detail.BodyType = 12;
+                            Detail.BodyType = (int)BodyType.Contact;
                             if(message.message.contactMessage != null){
                                 if (message.message.contactMessage.contextInfo != null)
                                 {
@@ -466,7 +466,7 @@ namespace BrataVel
                             }
                             break;
                         case "contactsArrayMessage":
-                            Detail.BodyType = 13;
+                            Detail.BodyType = (int)BodyType.ContactsArray;
                             if (message.message.contactsArrayMessage != null)
                             {
                                 if (message.message.contactsArrayMessage.contextInfo != null)
@@ -486,7 +486,7 @@ namespace BrataVel
                             }
                             break;
                         case "audioMessage":
-                            Detail.BodyType = 2;
+                            Detail.BodyType = (int)BodyType.Audio;
                             if (message.message.audioMessage.contextInfo != null)
                             {
                                 if (message.message.audioMessage.contextInfo.QuotedMessage != null)
@@ -506,7 +506,7 @@ namespace BrataVel
 
                                     if(base64Audio == "Your storage reached limit. Upgrade your storage limit to upload new Files"){
                                         Detail.Body = null;
-                                        Detail.BodyType = 17;
+                                        Detail.BodyType = (int)BodyType.LimitStorage;
                                     }
                                 } else {
                                     Detail.Body = base64Audio;
@@ -523,7 +523,7 @@ namespace BrataVel
                             }
                             break;
                         case "locationMessage":
-                            Detail.BodyType = 9;
+                            Detail.BodyType = (int)BodyType.Location;
                             if(message.message.locationMessage != null){
                                 if (message.message.locationMessage.contextInfo != null)
                                 {
@@ -546,7 +546,7 @@ namespace BrataVel
                             }
                             break;
                         case "productMessage":
-                            Detail.BodyType = 11;
+                            Detail.BodyType = (int)BodyType.Product;
                             if(message.message.productMessage != null){
                                 if (message.message.productMessage.contextInfo != null)
                                 {
@@ -590,7 +590,7 @@ namespace BrataVel
                             }
                             break;
                         case "orderMessage":
-                            Detail.BodyType = 10;
+                            Detail.BodyType = (int)BodyType.Order;
                             if(message.message.orderMessage != null){
                                 if (message.message.orderMessage.contextInfo != null)
                                 {
@@ -632,7 +632,7 @@ namespace BrataVel
                             }
                             break;
                         case "interactiveMessage":
-                            Detail.BodyType = 14;
+                            Detail.BodyType = (int)BodyType.Interactive;
                             if (message.message.interactiveMessage != null)
                             {
                                 if (message.message.interactiveMessage.contextInfo != null)
@@ -775,7 +775,7 @@ namespace BrataVel
                                             OrderStatus = orderStatus.Replace("_", " ");
                                         }
                                         JDetail.order.status = OrderStatus;
-                                        Detail.BodyType = 1;
+                                        Detail.BodyType = (int)BodyType.Default;
                                         // The status line comes first, and the message body text
                                         // is added on a new line only when a body exists.
                                         Detail.Body = message.message.interactiveMessage.body == null ? "Status: " + JDetail.order.status : "Status: " + JDetail.order.status + "\n" + message.message.interactiveMessage.body.text;
@@ -797,7 +797,7 @@ namespace BrataVel
                                         }
                                         break;
                                     case "payment_status":
-                                        Detail.BodyType = 1;
+                                        Detail.BodyType = (int)BodyType.Default;
 
                                         // "captured" is shown as "paid" and every other status
                                         // passes through unchanged. This mapping happens before
@@ -816,7 +816,7 @@ namespace BrataVel
                                         }
                                         break;
                                     case "payment_method":
-                                        Detail.BodyType = 1;
+                                        Detail.BodyType = (int)BodyType.Default;
                                         // Payment-method messages carry no status text. They
                                         // always become the fixed order-confirmed key.
                                         Detail.Body = "Site.Inbox.OrderConfirm";
@@ -830,8 +830,8 @@ namespace BrataVel
                             }
                             break;
                         case "messageContextInfo":
-                            // This case stores the poll data but keeps BodyType 1, unlike the
-                            // pollCreationMessageV3 case, which sets 15.
+                            // This case stores the poll data but keeps BodyType.Default, unlike the
+                            // pollCreationMessageV3 case, which sets PollCreation.
                             if(message.message.pollCreationMessageV3 != null){
                                 if (message.message.pollCreationMessageV3.contextInfo != null)
                                 {
@@ -850,7 +850,7 @@ namespace BrataVel
                             }
                             break;
                         case "pollCreationMessageV3":
-                            Detail.BodyType = 15;
+                            Detail.BodyType = (int)BodyType.PollCreation;
                             if(message.message.pollCreationMessageV3 != null){
                                 if (message.message.pollCreationMessageV3.contextInfo != null)
                                 {

@@ -81,8 +81,8 @@ namespace BrataVel
                     Detail.ContactId = 0;
                     // The error text travels in Subject, and the undelivered text in Body.
                     Detail.Subject = errorMsg;
-                    // BodyType is 1 for a text message and 3 for anything else.
-                    Detail.BodyType = tipeText ? 1 : 3;
+                    // BodyType is Default for a text message and Image for anything else.
+                    Detail.BodyType = (int)(tipeText ? BodyType.Default : BodyType.Image);
                     Detail.Body = message;
                     Detail.Status = 1;
                     Detail.Tags = "";

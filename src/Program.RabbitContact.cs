@@ -130,7 +130,7 @@ namespace BrataVel
 
                     // Plain text is the default. Each case below overrides it, and a case that
                     // leaves it untouched, such as "messageContextInfo", publishes as plain text.
-                    Detail.BodyType = 1; // plain text 
+                    Detail.BodyType = (int)BodyType.Default;
                     switch (tipeMsg) {
                         case "extendedTextMessage":
                             var textMsg = message.message.extendedTextMessage;
@@ -152,7 +152,7 @@ namespace BrataVel
                             break;
                         case "editedMessage":
                             // update chat 
-                            Detail.BodyType = 23;
+                            Detail.BodyType = (int)BodyType.EditedMessage;
                             var editedMessage = message.message.editedMessage;
                             if (editedMessage != null)
                             {
@@ -220,7 +220,7 @@ namespace BrataVel
                             Detail.Body = message.message.conversation;
                             break;
                         case "imageMessage":
-                            Detail.BodyType = 3; // image
+                            Detail.BodyType = (int)BodyType.Image;
                             // The caption goes into Data.Body, and Detail.Body later receives the
                             // upload result for the media itself.
                             Data.Body = message.message?.imageMessage?.caption;
@@ -245,7 +245,7 @@ namespace BrataVel
                             if (base64Image != null)
                             {
                                 // When the marker is present, only the text after it is examined.
-                                // The storage-limit text switches the record to type 17 with no
+                                // The storage-limit text switches the record to LimitStorage with no
                                 // body. Any other text after the marker leaves Detail.Body as it
                                 // was.
                                 if (base64Image.Contains("[-|<=obsalin=>|-]"))
@@ -254,7 +254,7 @@ namespace BrataVel
                                     if (base64Image == "Your storage reached limit. Upgrade your storage limit to upload new Files")
                                     {
                                         Detail.Body = null;
-                                        Detail.BodyType = 17;
+                                        Detail.BodyType = (int)BodyType.LimitStorage;
                                     }
                                 }
                                 else
@@ -276,7 +276,7 @@ namespace BrataVel
                             }
                             break;
                         case "videoMessage":
-                            Detail.BodyType = 4; // video
+                            Detail.BodyType = (int)BodyType.Video;
                             Data.Body = message.message?.videoMessage?.caption;
 
                             var vidMsg = message.message?.videoMessage;
@@ -303,7 +303,7 @@ namespace BrataVel
                                     if (base64Video == "Your storage reached limit. Upgrade your storage limit to upload new Files")
                                     {
                                         Detail.Body = null;
-                                        Detail.BodyType = 17;
+                                        Detail.BodyType = (int)BodyType.LimitStorage;
                                     }
                                 }
                                 else
@@ -322,7 +322,7 @@ namespace BrataVel
                             }
                             break;
                         case "documentMessage":
-                            Detail.BodyType = 5; // doc
+                            Detail.BodyType = (int)BodyType.Document;
 
                             var docMsg = message.message.documentMessage;
                             // contextInfo is read without a null check on documentMessage. A
@@ -347,7 +347,7 @@ namespace BrataVel
                                     if (base64Document == "Your storage reached limit. Upgrade your storage limit to upload new Files")
                                     {
                                         Detail.Body = null;
-                                        Detail.BodyType = 17;
+                                        Detail.BodyType = (int)BodyType.LimitStorage;
                                     }
                                 }
                                 else
@@ -375,7 +375,7 @@ namespace BrataVel
                             }
                             break;
                         case "documentWithCaptionMessage":
-                            Detail.BodyType = 5; // doc
+                            Detail.BodyType = (int)BodyType.Document;
 
                             // The quoted-message info is read from the inner document of the
                             // caption wrapper, not from the top level.
@@ -409,7 +409,7 @@ namespace BrataVel
                                     if (base64DocumentCaption == "Your storage reached limit. Upgrade your storage limit to upload new Files")
                                     {
                                         Detail.Body = null;
-                                        Detail.BodyType = 17;
+                                        Detail.BodyType = (int)BodyType.LimitStorage;
                                     }
                                 }
                                 else
@@ -433,7 +433,7 @@ namespace BrataVel
                             }
                             break;
                         case "stickerMessage":
-                            Detail.BodyType = 7; // sticker
+                            Detail.BodyType = (int)BodyType.Sticker;
                             var stkMsg = message.message.stickerMessage;
                             var stkExt = stkMsg.contextInfo;
                             if (stkExt != null)
@@ -455,7 +455,7 @@ namespace BrataVel
                                     if (base64Sticker == "Your storage reached limit. Upgrade your storage limit to upload new Files")
                                     {
                                         Detail.Body = null;
-                                        Detail.BodyType = 17;
+                                        Detail.BodyType = (int)BodyType.LimitStorage;
                                     }
                                 }
                                 else
@@ -476,7 +476,7 @@ namespace BrataVel
                             }
                             break;
                         case "contactMessage":
-                            Detail.BodyType = 12; // contact
+                            Detail.BodyType = (int)BodyType.Contact;
                             var conMsg = message.message.contactMessage;
                             if (conMsg != null)
                             {
@@ -497,7 +497,7 @@ namespace BrataVel
                             }
                             break;
                         case "contactsArrayMessage":
-                            Detail.BodyType = 13; // arrayContact
+                            Detail.BodyType = (int)BodyType.ContactsArray;
                             var contArMsg = message.message.contactsArrayMessage;
                             if (contArMsg != null)
                             {
@@ -521,7 +521,7 @@ namespace BrataVel
                             }
                             break;
                         case "audioMessage":
-                            Detail.BodyType = 2; // audio
+                            Detail.BodyType = (int)BodyType.Audio;
 
                             var audMsg = message.message.audioMessage;
                             var audExt = audMsg.contextInfo;
@@ -544,7 +544,7 @@ namespace BrataVel
                                     if (base64Audio == "Your storage reached limit. Upgrade your storage limit to upload new Files")
                                     {
                                         Detail.Body = null;
-                                        Detail.BodyType = 17;
+                                        Detail.BodyType = (int)BodyType.LimitStorage;
                                     }
                                 }
                                 else
@@ -563,7 +563,7 @@ namespace BrataVel
                             }
                             break;
                         case "locationMessage":
-                            Detail.BodyType = 9; // location
+                            Detail.BodyType = (int)BodyType.Location;
                             var locMsg = message.message.locationMessage;
                             if (locMsg != null)
                             {
@@ -602,7 +602,7 @@ namespace BrataVel
                             }
                             break;
                         case "productMessage":
-                            Detail.BodyType = 11; // produk
+                            Detail.BodyType = (int)BodyType.Product;
                             var pdkMsg = message.message.productMessage;
                             if (pdkMsg != null)
                             {
@@ -653,7 +653,7 @@ namespace BrataVel
                             break;
 
                         case "orderMessage":
-                            Detail.BodyType = 10; // order
+                            Detail.BodyType = (int)BodyType.Order;
 
                             var ordMsg = message.message.orderMessage;
                             if (ordMsg != null)
@@ -707,7 +707,7 @@ namespace BrataVel
                             break;
 
                         case "interactiveMessage":
-                            Detail.BodyType = 14; // interactive
+                            Detail.BodyType = (int)BodyType.Interactive;
                             var interMsg = message.message.interactiveMessage;
                             if (interMsg != null)
                             {
@@ -834,7 +834,7 @@ namespace BrataVel
                                         // "preparing_to_ship" matches the phrases checked below.
                                         JDetail.order.status = orderStatus.Contains("_") ? orderStatus.Replace("_", " ") : JDetail.order.status;
 
-                                        Detail.BodyType = 1; // plain text 
+                                        Detail.BodyType = (int)BodyType.Default;
 
                                         Detail.Body = message.message.interactiveMessage.body != null ? "Status: " + JDetail.order.status + "\n" + message.message.interactiveMessage.body.text : "Status: " + JDetail.order.status;
 
@@ -866,7 +866,7 @@ namespace BrataVel
                                         }
                                         break;
                                     case "payment_status":
-                                        Detail.BodyType = 1; // plain text 
+                                        Detail.BodyType = (int)BodyType.Default;
 
                                         // "captured" is shown as "paid" so that it maps to the
                                         // PaymentPaid key below.
@@ -884,7 +884,7 @@ namespace BrataVel
                                         }
                                         break;
                                     case "payment_method":
-                                        Detail.BodyType = 1; // plain text 
+                                        Detail.BodyType = (int)BodyType.Default;
 
                                         // The body is just a resource key, with no details from
                                         // the payload.
@@ -901,7 +901,7 @@ namespace BrataVel
                             break;
 
                         case "messageContextInfo":
-                            // This case reads the poll payload but keeps BodyType 1. Only
+                            // This case reads the poll payload but keeps BodyType.Default. Only
                             // "pollCreationMessageV3" marks a record as a poll.
                             var messageConti = message.message.pollCreationMessageV3;
                             if (messageConti != null)
@@ -927,7 +927,7 @@ namespace BrataVel
                             }
                             break;
                         case "pollCreationMessageV3":
-                            Detail.BodyType = 15; // poll
+                            Detail.BodyType = (int)BodyType.PollCreation;
 
                             var messageContie = message.message.pollCreationMessageV3;
                             if (messageContie != null)
