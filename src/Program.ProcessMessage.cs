@@ -25,33 +25,33 @@ namespace BrataVel
         /// </summary>
         public static async Task ProcessMessage(RabbitMsg msg)
         {
-            // stepd holds the last step reached, so the error log shows roughly how far the
+            // step holds the last step reached, so the error log shows roughly how far the
             // message got before failing. Steps 4 and 9 to 12 are never set, and all chatbot and
             // agent sending is logged as step 8 except the attachment loop (13).
-            var stepd = 0;
+            var step = 0;
             try
             {
-                stepd = 1;
+                step = 1;
                 List<RabbitMsg> Messages = new List<RabbitMsg>();
-                stepd = 2;
+                step = 2;
                 var RabbitMessage = msg;
-                stepd = 3;
+                step = 3;
                 var data = RabbitMessage.Data;
                 var detail = RabbitMessage.Detail;
                 var contact = RabbitMessage.Contact;
-                stepd = 5;
+                step = 5;
                 List<string> ArrMsg = new List<string>() { detail.Body };
                 List<IdNama> To = new List<IdNama>() { new IdNama(RabbitMessage.ToId, RabbitMessage.ToName) };
                 List<ObsalinFile> Attachments = new List<ObsalinFile>();
                 var Thumbnail = "";
-                stepd = 6;
+                step = 6;
                 var media = new List<string>();
                 // Attachment is a JSON array of UploadFile. Each entry becomes a full URL under
                 // BaseUrl + "file/", and a missing or empty original name is replaced by the
                 // placeholder marker.
                 if (!string.IsNullOrEmpty(data.Attachment))
                 {
-                    stepd = 7;
+                    step = 7;
                     var Attachs = JsonConvert.DeserializeObject<UploadFile[]>(data.Attachment);
                     foreach (var a in Attachs)
                     {
@@ -67,7 +67,7 @@ namespace BrataVel
                     }
                 }
 
-                stepd = 8;
+                step = 8;
                 if (RabbitMessage.Source == "Campaign")
                 {
                     // For campaigns the outbox does the sending. Here only tracking records are
@@ -102,62 +102,62 @@ namespace BrataVel
                 {
                     // Data.Body holds the chatbot webhook JSON. If it deserializes to null or has
                     // no payload, nothing is sent.
-                    var ret = JsonConvert.DeserializeObject<ChatM.BotCloudWebhook>(RabbitMessage.Data.Body);
-                    if (ret != null)
+                    var webhook = JsonConvert.DeserializeObject<ChatM.BotCloudWebhook>(RabbitMessage.Data.Body);
+                    if (webhook != null)
                     {
-                        if (ret.payload != null)
+                        if (webhook.payload != null)
                         {
                             var acc = Program.Account;
-                            switch (ret.type)
+                            switch (webhook.type)
                             {
                                 case "image":
                                     {
-                                        var image_url = ret.payload.imageUrl;
+                                        var image_url = webhook.payload.imageUrl;
                                         if (image_url != null)
                                         {
-                                            await Program.sendMessage(detail.ProcessBy.ToString(), ret.payload.imageUrl.ToString(), RabbitMessage.ToId, "", "image");
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), webhook.payload.imageUrl.ToString(), RabbitMessage.ToId, "", "image");
                                         }
                                     }
                                     break;
                                 case "audio":
                                     {
-                                        var audio_url = ret.payload.audioUrl;
+                                        var audio_url = webhook.payload.audioUrl;
                                         if (audio_url != null)
                                         {
                                             // The extension is the text after the last dot, so
                                             // ".../voice.ogg" gives "ogg". A URL with no dot
                                             // yields the whole string.
-                                            string audioName = ret.payload.audioUrl.ToString();
+                                            string audioName = webhook.payload.audioUrl.ToString();
                                             var ext = audioName.Split('.');
                                             var extensionFile = ext[ext.Length - 1];
-                                            await Program.sendMessage(detail.ProcessBy.ToString(), ret.payload.audioUrl.ToString(), RabbitMessage.ToId, "", extensionFile);
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), webhook.payload.audioUrl.ToString(), RabbitMessage.ToId, "", extensionFile);
                                         }
                                     }
                                     break;
                                 case "video":
                                     {
-                                        var url = ret.payload.videoUrl;
+                                        var url = webhook.payload.videoUrl;
                                         if (url != null)
                                         {
-                                            await Program.sendMessage(detail.ProcessBy.ToString(), ret.payload.videoUrl.ToString(), RabbitMessage.ToId, "", "video");
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), webhook.payload.videoUrl.ToString(), RabbitMessage.ToId, "", "video");
                                         }
                                     }
                                     break;
                                 case "file":
                                     {
-                                        var url = ret.payload.fileUrl;
+                                        var url = webhook.payload.fileUrl;
                                         if (url != null)
                                         {
-                                            var title = ret.payload.title;
+                                            var title = webhook.payload.title;
                                             if (title != null)
                                             {
-                                                string fileTitle = ret.payload.title.ToString();
+                                                string fileTitle = webhook.payload.title.ToString();
                                                 var ext = fileTitle.Split('.');
                                                 var extensionFile = ext[ext.Length - 1];
                                                 // For a title "report.pdf", the type is "pdf" and
                                                 // the name sent is "report", the text before the
                                                 // first ".pdf".
-                                                await Program.sendMessage(detail.ProcessBy.ToString(), ret.payload.fileUrl.ToString(), RabbitMessage.ToId, "", extensionFile, fileTitle.Split($".{extensionFile}")[0]);
+                                                await Program.sendMessage(detail.ProcessBy.ToString(), webhook.payload.fileUrl.ToString(), RabbitMessage.ToId, "", extensionFile, fileTitle.Split($".{extensionFile}")[0]);
                                             }
                                         }
                                     }
@@ -166,11 +166,11 @@ namespace BrataVel
                                     // Each item becomes "- title\nsubtitle\nimageUrl\n", with
                                     // items separated by an extra newline. Two items give "-
                                     // A\nsa\nu1\n\n- B\nsb\nu2\n".
-                                    if (ret.payload.items != null)
+                                    if (webhook.payload.items != null)
                                     {
                                         var resp = "";
                                         var resp_res = "";
-                                        foreach (var d in ret.payload.items)
+                                        foreach (var d in webhook.payload.items)
                                         {
                                             resp_res = "- " + d.title.ToString() + "\n" + d.subtitle.ToString() + "\n" + d.imageUrl.ToString() + "\n";
                                             resp = resp + (resp == "" ? resp_res : "\n" + resp_res);
@@ -184,33 +184,33 @@ namespace BrataVel
                                     break;
                                 case "card":
                                     {
-                                        var image_url = ret.payload.imageUrl;
+                                        var image_url = webhook.payload.imageUrl;
                                         if (image_url != null)
                                         {
-                                            await Program.sendMessage(detail.ProcessBy.ToString(), ret.payload.imageUrl.ToString(), RabbitMessage.ToId, "", "image");
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), webhook.payload.imageUrl.ToString(), RabbitMessage.ToId, "", "image");
                                         }
                                     }
                                     break;
                                 case "location":
                                     {
-                                        var addr = ret.payload.address;
-                                        var latt = ret.payload.latitude;
-                                        var longg = ret.payload.longitude;
+                                        var addr = webhook.payload.address;
+                                        var latt = webhook.payload.latitude;
+                                        var longg = webhook.payload.longitude;
                                         if ((addr != null) && (latt != null) && (longg != null))
                                         {
                                             // The address is required to be present but only
                                             // latitude and longitude go into the link, at zoom 20.
-                                            string resp_res = string.Format("https://maps.google.com/maps?q={0},{1}&z=20", ret.payload.latitude.ToString(), ret.payload.longitude.ToString());
+                                            string resp_res = string.Format("https://maps.google.com/maps?q={0},{1}&z=20", webhook.payload.latitude.ToString(), webhook.payload.longitude.ToString());
                                             await Program.sendMessage(detail.ProcessBy.ToString(), $"{acc.BotName}: {resp_res}", RabbitMessage.ToId, "", "text");
                                         }
                                     }
                                     break;
                                 case "choice":
-                                    if (ret.payload.options != null)
+                                    if (webhook.payload.options != null)
                                     {
                                         var resp = "";
                                         var resp_res = "";
-                                        foreach (var d in ret.payload.options)
+                                        foreach (var d in webhook.payload.options)
                                         {
                                             // Each option becomes "- label" plus an indented
                                             // instruction to type the value, and lines are joined
@@ -221,16 +221,16 @@ namespace BrataVel
                                         }
                                         if (resp != "")
                                         {
-                                            await Program.sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + ret.payload.text.ToString() + "\n" + resp, RabbitMessage.ToId, "", "text");
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + webhook.payload.text.ToString() + "\n" + resp, RabbitMessage.ToId, "", "text");
                                         }
                                     }
                                     break;
                                 case "dropdown":
-                                    if (ret.payload.options != null)
+                                    if (webhook.payload.options != null)
                                     {
                                         var resp = "";
                                         var resp_res = "";
-                                        foreach (var d in ret.payload.options)
+                                        foreach (var d in webhook.payload.options)
                                         {
                                             // Uses the same format as "choice", so both kinds of
                                             // menu read the same to the contact.
@@ -239,20 +239,20 @@ namespace BrataVel
                                         }
                                         if (resp != "")
                                         {
-                                            await Program.sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + ret.payload.text.ToString() + "\n" + resp, RabbitMessage.ToId, "", "text");
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + webhook.payload.text.ToString() + "\n" + resp, RabbitMessage.ToId, "", "text");
                                         }
                                     }
                                     break;
                                 case "text":
-                                    if (ret.payload.text != null)
+                                    if (webhook.payload.text != null)
                                     {
-                                        await Program.sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + ret.payload.text.ToString(), RabbitMessage.ToId, "", "text");
+                                        await Program.sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + webhook.payload.text.ToString(), RabbitMessage.ToId, "", "text");
                                     }
                                     break;
                                 default:
                                     // Unknown payload types are logged and nothing is sent to the
                                     // contact.
-                                    Serilog.Log.Warning("ProcessMessage -> BotpressCloud -> " + ret.type + " not found in case");
+                                    Serilog.Log.Warning("ProcessMessage -> BotpressCloud -> " + webhook.type + " not found in case");
                                     break;
                             }
                         }
@@ -307,7 +307,7 @@ namespace BrataVel
                             dariCRM = (RabbitMessage.Source == "OutboxCRM")
                         });
 
-                        stepd = 13;
+                        step = 13;
                         foreach (var a in Attachments)
                         {
                             // The type comes from the text after the last dot of the full URL. The
@@ -350,7 +350,7 @@ namespace BrataVel
             {
                 // Only the exception message is logged, with no stack trace, and the queued
                 // message is not retried here.
-                Serilog.Log.Error($"ProcessMessage step {stepd}: {ex.Message}");
+                Serilog.Log.Error($"ProcessMessage step {step}: {ex.Message}");
             }
         }
     }

@@ -32,10 +32,10 @@ namespace BrataVel
                 // carries an x-message-ttl. Records the web side does not consume within
                 // RabbitExpired are dropped by the broker. The queue name here must match the
                 // routing key used in the publish at the end.
-                RabbitMQAgent R = new(clientAgent, Account, Queue_Web + "-" + Cfg.Rabbit_Domain, true, auto_delete: false, exlusive: false, arg: arg);
+                RabbitMQAgent rabbitMqAgent = new(clientAgent, Account, Queue_Web + "-" + Cfg.Rabbit_Domain, true, auto_delete: false, exlusive: false, arg: arg);
                 Step = 5;
 
-                RabbitMsg LstQueue = new();
+                RabbitMsg rabbitMsg = new();
                 Campaign Data = new();
                 CampaignResult Detail = new();
                 CampaignContact Contact = new();
@@ -55,8 +55,8 @@ namespace BrataVel
                     var isExist = _lstUser.ContainsKey(Account.Id.ToString());
                     if (isExist)
                     {
-                        LstQueue.SenderId = _lstUser[Account.Id.ToString()].user.id.Split(':')[0];
-                        LstQueue.SenderName = _lstUser[Account.Id.ToString()].user.name;
+                        rabbitMsg.SenderId = _lstUser[Account.Id.ToString()].user.id.Split(':')[0];
+                        rabbitMsg.SenderName = _lstUser[Account.Id.ToString()].user.name;
                     }
 
                     Step = 6;
@@ -100,7 +100,7 @@ namespace BrataVel
                     Data.ChannelId = 1;
                     // A record that comes from the CRM is always labelled "WhatsApp". Other
                     // records use the connected user's name when it is known.
-                    Data.ChannelNm = LstQueue.SenderName != null && !dariCRM ? LstQueue.SenderName : "WhatsApp";
+                    Data.ChannelNm = rabbitMsg.SenderName != null && !dariCRM ? rabbitMsg.SenderName : "WhatsApp";
                     Data.AccountIds = "0";
                     Data.ListIds = "0";
                     Data.Tags = "";
@@ -262,12 +262,12 @@ namespace BrataVel
                                 //Gambar tidak support Kemungkinan viewonce karena baileys tidak support untuk viewonce
                                 //Error code: 422
                                 //Reference: https://github.com/WhiskeySockets/Baileys/issues/1218
-                                Dictionary<string, object?> ImgContact = new();
-                                ImgContact.Add("Filename", "https://assets.example/Inbox/img/image-not-found.jpg");
-                                ImgContact.Add("OriginalName", "File Not Support");
-                                ImgContact.Add("FileSize", "0 KB");
+                                Dictionary<string, object?> placeholder = new();
+                                placeholder.Add("Filename", "https://assets.example/Inbox/img/image-not-found.jpg");
+                                placeholder.Add("OriginalName", "File Not Support");
+                                placeholder.Add("FileSize", "0 KB");
 
-                                Detail.Body = JsonConvert.SerializeObject(ImgContact);
+                                Detail.Body = JsonConvert.SerializeObject(placeholder);
                             }
                             break;
                         case "videoMessage":
@@ -302,12 +302,12 @@ namespace BrataVel
                                 //Gambar tidak support Kemungkinan viewonce karena baileys tidak support untuk viewonce
                                 //Error code: 422
                                 //Reference: https://github.com/WhiskeySockets/Baileys/issues/1218
-                                Dictionary<string, object?> ImgContact = new();
-                                ImgContact.Add("Filename", "https://assets.example/Inbox/img/image-not-found.jpg");
-                                ImgContact.Add("OriginalName", "File Not Support");
-                                ImgContact.Add("FileSize", "0 KB");
+                                Dictionary<string, object?> placeholder = new();
+                                placeholder.Add("Filename", "https://assets.example/Inbox/img/image-not-found.jpg");
+                                placeholder.Add("OriginalName", "File Not Support");
+                                placeholder.Add("FileSize", "0 KB");
 
-                                Detail.Body = JsonConvert.SerializeObject(ImgContact);
+                                Detail.Body = JsonConvert.SerializeObject(placeholder);
                             }
                             break;
                         case "documentMessage":
@@ -353,12 +353,12 @@ namespace BrataVel
                                 //Gambar tidak support Kemungkinan viewonce karena baileys tidak support untuk viewonce
                                 //Error code: 422
                                 //Reference: https://github.com/WhiskeySockets/Baileys/issues/1218
-                                Dictionary<string, object?> ImgContact = new();
-                                ImgContact.Add("Filename", "https://assets.example/Inbox/img/image-not-found.jpg");
-                                ImgContact.Add("OriginalName", "File Not Support");
-                                ImgContact.Add("FileSize", "0 KB");
+                                Dictionary<string, object?> placeholder = new();
+                                placeholder.Add("Filename", "https://assets.example/Inbox/img/image-not-found.jpg");
+                                placeholder.Add("OriginalName", "File Not Support");
+                                placeholder.Add("FileSize", "0 KB");
 
-                                Detail.Body = JsonConvert.SerializeObject(ImgContact);
+                                Detail.Body = JsonConvert.SerializeObject(placeholder);
                             }
                             break;
                         case "documentWithCaptionMessage":
@@ -401,12 +401,12 @@ namespace BrataVel
                             }
                             else
                             {
-                                Dictionary<string, object?> ImgContact = new();
-                                ImgContact.Add("Filename", "https://assets.example/Inbox/img/image-not-found.jpg");
-                                ImgContact.Add("OriginalName", "File Not Support");
-                                ImgContact.Add("FileSize", "0 KB");
+                                Dictionary<string, object?> placeholder = new();
+                                placeholder.Add("Filename", "https://assets.example/Inbox/img/image-not-found.jpg");
+                                placeholder.Add("OriginalName", "File Not Support");
+                                placeholder.Add("FileSize", "0 KB");
 
-                                Detail.Body = JsonConvert.SerializeObject(ImgContact);
+                                Detail.Body = JsonConvert.SerializeObject(placeholder);
                             }
                             break;
                         case "stickerMessage":
@@ -441,14 +441,14 @@ namespace BrataVel
                                 //Sticker tidak support Kemungkinan viewonce karena baileys tidak support untuk viewonce
                                 //Error code: 422
                                 //Reference: https://github.com/WhiskeySockets/Baileys/issues/1218
-                                Dictionary<string, object?> ImgContact = new();
+                                Dictionary<string, object?> placeholder = new();
                                 // The sticker placeholder uses its own image and leaves
                                 // OriginalName and FileSize empty. This differs from the other
                                 // media placeholders.
-                                ImgContact.Add("Filename", "https://assets.example/Inbox/img/sticker-not-support.png");
-                                ImgContact.Add("OriginalName", "");
-                                ImgContact.Add("FileSize", "");
-                                Detail.Body = JsonConvert.SerializeObject(ImgContact);
+                                placeholder.Add("Filename", "https://assets.example/Inbox/img/sticker-not-support.png");
+                                placeholder.Add("OriginalName", "");
+                                placeholder.Add("FileSize", "");
+                                Detail.Body = JsonConvert.SerializeObject(placeholder);
                             }
                             break;
                         case "contactMessage":
@@ -481,8 +481,8 @@ namespace BrataVel
                                 // "[-<=|[]|=>-]" separator, then only the first contact's display
                                 // name. An empty contacts list throws on [0], and the record is
                                 // then not published.
-                                IEnumerable<string> cts = message.message.contactsArrayMessage.contacts.Select(id => id.vcard);
-                                Data.BodyHtml = JsonConvert.SerializeObject(cts) + "[-<=|[]|=>-]" + string.Join(",", new string[] { message.message.contactsArrayMessage.contacts[0].displayName });
+                                IEnumerable<string> vcards = message.message.contactsArrayMessage.contacts.Select(c => c.vcard);
+                                Data.BodyHtml = JsonConvert.SerializeObject(vcards) + "[-<=|[]|=>-]" + string.Join(",", new string[] { message.message.contactsArrayMessage.contacts[0].displayName });
                             }
                             break;
                         case "audioMessage":
@@ -514,12 +514,12 @@ namespace BrataVel
                             }
                             else
                             {
-                                Dictionary<string, object?> ImgContact = new();
-                                ImgContact.Add("Filename", "https://assets.example/Inbox/img/image-not-found.jpg");
-                                ImgContact.Add("OriginalName", "File Not Support");
-                                ImgContact.Add("FileSize", "0 KB");
+                                Dictionary<string, object?> placeholder = new();
+                                placeholder.Add("Filename", "https://assets.example/Inbox/img/image-not-found.jpg");
+                                placeholder.Add("OriginalName", "File Not Support");
+                                placeholder.Add("FileSize", "0 KB");
 
-                                Detail.Body = JsonConvert.SerializeObject(ImgContact);
+                                Detail.Body = JsonConvert.SerializeObject(placeholder);
                             }
                             break;
                         case "locationMessage":
@@ -567,7 +567,7 @@ namespace BrataVel
                                 // The upload result must be JSON with a Filename field. The Image
                                 // URL is BaseUrl + "upload/" + Filename.
                                 var urlImage = await new ApiHelper().Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", mimeType, base64String, "", true);
-                                dynamic? x = JsonConvert.DeserializeObject<object>(urlImage);
+                                dynamic? uploadResult = JsonConvert.DeserializeObject<object>(urlImage);
 
                                 // Prices arrive in thousandths of the currency unit, so "15000000"
                                 // becomes 15000. double.Parse uses the current culture and throws
@@ -579,7 +579,7 @@ namespace BrataVel
                                 {
                                     Id = message.message.productMessage.product.productId,
                                     Name = message.message.productMessage.product.title,
-                                    Image = string.Format("{0}upload/{1}", ChatM.Cfg.BaseUrl, x.Filename),
+                                    Image = string.Format("{0}upload/{1}", ChatM.Cfg.BaseUrl, uploadResult.Filename),
                                     Url = null,
                                     Price = harga.ToString(),
                                     Stock = null,
@@ -612,11 +612,11 @@ namespace BrataVel
                                 }
                                 else
                                 {
-                                    Dictionary<string, object?> ImgContact = new();
-                                    ImgContact.Add("Filename", "https://assets.example/Inbox/img/image-not-found.jpg");
-                                    ImgContact.Add("OriginalName", "");
-                                    ImgContact.Add("FileSize", "");
-                                    foto = JsonConvert.SerializeObject(ImgContact);
+                                    Dictionary<string, object?> placeholder = new();
+                                    placeholder.Add("Filename", "https://assets.example/Inbox/img/image-not-found.jpg");
+                                    placeholder.Add("OriginalName", "");
+                                    placeholder.Add("FileSize", "");
+                                    foto = JsonConvert.SerializeObject(placeholder);
                                     msgOrder.Add("foto", foto);
                                 }
                                 // The total is also in thousandths, for example "250000" becomes
@@ -648,8 +648,8 @@ namespace BrataVel
                                 // Only the first native-flow button is read. Both its params JSON
                                 // and its name decide how the message is handled, and an empty
                                 // button list throws.
-                                var detail = message.message.interactiveMessage.nativeFlowMessage.buttons[0].buttonParamsJson;
-                                dynamic? JDetail = JsonConvert.DeserializeObject<object>(detail);
+                                var buttonParams = message.message.interactiveMessage.nativeFlowMessage.buttons[0].buttonParamsJson;
+                                dynamic? JDetail = JsonConvert.DeserializeObject<object>(buttonParams);
                                 msgOrder.Add("mata_uang", JDetail.currency);
                                 msgOrder.Add("id_pesanan", JDetail.reference_id);
                                 switch (message.message.interactiveMessage.nativeFlowMessage.buttons[0].name)
@@ -665,11 +665,11 @@ namespace BrataVel
                                         }
                                         else
                                         {
-                                            Dictionary<string, object?> ImgContact = new();
-                                            ImgContact.Add("Filename", "https://assets.example/Inbox/img/image-not-found.jpg");
-                                            ImgContact.Add("OriginalName", "");
-                                            ImgContact.Add("FileSize", "");
-                                            foto = JsonConvert.SerializeObject(ImgContact);
+                                            Dictionary<string, object?> placeholder = new();
+                                            placeholder.Add("Filename", "https://assets.example/Inbox/img/image-not-found.jpg");
+                                            placeholder.Add("OriginalName", "");
+                                            placeholder.Add("FileSize", "");
+                                            foto = JsonConvert.SerializeObject(placeholder);
                                             msgOrder.Add("foto", foto);
                                         }
 
@@ -841,12 +841,12 @@ namespace BrataVel
                                         Data.BodyText += "[-|<=IdAlias=>|-]" + message.message.pollCreationMessageV3.contextInfo.StanzaId;
                                     }
                                 }
-                                Dictionary<string, object?> msgOrder = new Dictionary<string, object?>();
-                                msgOrder.Add("poll_name", message.message.pollCreationMessageV3.name);
-                                msgOrder.Add("poll_options", message.message.pollCreationMessageV3.options);
-                                msgOrder.Add("poll_selectable_options_count", message.message.pollCreationMessageV3.selectableOptionsCount);
+                                Dictionary<string, object?> msgPoll = new Dictionary<string, object?>();
+                                msgPoll.Add("poll_name", message.message.pollCreationMessageV3.name);
+                                msgPoll.Add("poll_options", message.message.pollCreationMessageV3.options);
+                                msgPoll.Add("poll_selectable_options_count", message.message.pollCreationMessageV3.selectableOptionsCount);
                                 
-                                Data.BodyHtml = JsonConvert.SerializeObject(msgOrder);
+                                Data.BodyHtml = JsonConvert.SerializeObject(msgPoll);
                             }
                             break;
                         case "pollCreationMessageV3":
@@ -860,12 +860,12 @@ namespace BrataVel
                                         Data.BodyText += "[-|<=IdAlias=>|-]" + message.message.pollCreationMessageV3.contextInfo.StanzaId;
                                     }
                                 }
-                                Dictionary<string, object?> msgOrder = new Dictionary<string, object?>();
-                                msgOrder.Add("poll_name", message.message.pollCreationMessageV3.name);
-                                msgOrder.Add("poll_options", message.message.pollCreationMessageV3.options);
-                                msgOrder.Add("poll_selectable_options_count", message.message.pollCreationMessageV3.selectableOptionsCount);
+                                Dictionary<string, object?> msgPoll = new Dictionary<string, object?>();
+                                msgPoll.Add("poll_name", message.message.pollCreationMessageV3.name);
+                                msgPoll.Add("poll_options", message.message.pollCreationMessageV3.options);
+                                msgPoll.Add("poll_selectable_options_count", message.message.pollCreationMessageV3.selectableOptionsCount);
                                 
-                                Data.BodyHtml = JsonConvert.SerializeObject(msgOrder);
+                                Data.BodyHtml = JsonConvert.SerializeObject(msgPoll);
                             }
                             break;
                         default:
@@ -918,21 +918,21 @@ namespace BrataVel
                     Step = 9;
                     // Every record gets a fresh id from IdGenerator2 and is tagged with the
                     // current tenant and secret. The web side uses these to place it.
-                    LstQueue.Id = IdGenerator2.NextId();
-                    LstQueue.TenantId = CurrentUser.TenantId;
-                    LstQueue.Secret = CurrentUser.Secret;
-                    LstQueue.Cmd = "Account";
-                    LstQueue.Source = "Success";
+                    rabbitMsg.Id = IdGenerator2.NextId();
+                    rabbitMsg.TenantId = CurrentUser.TenantId;
+                    rabbitMsg.Secret = CurrentUser.Secret;
+                    rabbitMsg.Cmd = "Account";
+                    rabbitMsg.Source = "Success";
                     // When the sender was not found in the user list, message.token is the
                     // fallback sender id.
-                    LstQueue.SenderId = LstQueue.SenderId != null ? LstQueue.SenderId : message.token;
-                    LstQueue.SenderName = LstQueue.SenderName != null ? LstQueue.SenderName : null;
-                    LstQueue.ToId = toName;
-                    LstQueue.ToName = grp.data != null ? grp.data.subject : null;
-                    LstQueue.Data = Data;
-                    LstQueue.Detail = Detail;
-                    LstQueue.Contact = Contact;
-                    LstQueue.Created = DateTime.Now.ToUniversalTime();
+                    rabbitMsg.SenderId = rabbitMsg.SenderId != null ? rabbitMsg.SenderId : message.token;
+                    rabbitMsg.SenderName = rabbitMsg.SenderName != null ? rabbitMsg.SenderName : null;
+                    rabbitMsg.ToId = toName;
+                    rabbitMsg.ToName = grp.data != null ? grp.data.subject : null;
+                    rabbitMsg.Data = Data;
+                    rabbitMsg.Detail = Detail;
+                    rabbitMsg.Contact = Contact;
+                    rabbitMsg.Created = DateTime.Now.ToUniversalTime();
                 }
                 catch (Exception ex)
                 {
@@ -941,10 +941,10 @@ namespace BrataVel
                 }
 
                 // Publishing goes through the default exchange, with the queue name as the routing
-                // key. Its name must stay identical to the one declared when R was created.
+                // key. Its name must stay identical to the one declared when rabbitMqAgent was created.
                 Step = 99;
                 if (LolosTryCatch)
-                    R.BasicPublish(exchange: "", Queue_Web + "-" + Cfg.Rabbit_Domain, replyTo: null, body: JsonConvert.SerializeObject(LstQueue));
+                    rabbitMqAgent.BasicPublish(exchange: "", Queue_Web + "-" + Cfg.Rabbit_Domain, replyTo: null, body: JsonConvert.SerializeObject(rabbitMsg));
             }
             catch(Exception ex)
             {

@@ -29,11 +29,11 @@ namespace BrataVel
                 argm.Add("x-message-ttl", (ChatM.RabbitExpired));
                 // The queue name built here must stay identical to the routing key at line 115, or
                 // the record goes to a different queue.
-                RabbitMQAgent rabbitMQAgent = new RabbitMQAgent(clientAgent, Account, ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, true, false, false, argm);
+                RabbitMQAgent rabbitMqAgent = new RabbitMQAgent(clientAgent, Account, ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, true, false, false, argm);
 
                 Step = 5;
 
-                RabbitMsg LstQueue = new RabbitMsg();
+                RabbitMsg rabbitMsg = new RabbitMsg();
                 Campaign Data = new Campaign();
                 CampaignResult Detail = new CampaignResult();
                 CampaignContact Contact = new CampaignContact();
@@ -47,8 +47,8 @@ namespace BrataVel
                     {
                         // Keeps only the text before the first colon, so an id like "abc:7"
                         // becomes "abc".
-                        LstQueue.SenderId = _lstUser[accountId.ToString()].user.id.Split(':')[0];
-                        LstQueue.SenderName = _lstUser[accountId.ToString()].user.name;
+                        rabbitMsg.SenderId = _lstUser[accountId.ToString()].user.id.Split(':')[0];
+                        rabbitMsg.SenderName = _lstUser[accountId.ToString()].user.name;
                     }
 
                     Step = 6;
@@ -106,22 +106,22 @@ namespace BrataVel
 
                     Step = 9;
 
-                    LstQueue.Id = IdGenerator2.NextId();
-                    LstQueue.TenantId = ChatM.CurrentUser.TenantId;
-                    LstQueue.Secret = ChatM.CurrentUser.Secret;
+                    rabbitMsg.Id = IdGenerator2.NextId();
+                    rabbitMsg.TenantId = ChatM.CurrentUser.TenantId;
+                    rabbitMsg.Secret = ChatM.CurrentUser.Secret;
                     // Cmd "Account" with Source "Failed" marks this record as a delivery failure
                     // for the consumer.
-                    LstQueue.Cmd = "Account";
-                    LstQueue.Source = "Failed";
-                    LstQueue.SenderId = LstQueue.SenderId != null ? LstQueue.SenderId : null;
-                    LstQueue.SenderName = LstQueue.SenderName != null ? LstQueue.SenderName : null;
+                    rabbitMsg.Cmd = "Account";
+                    rabbitMsg.Source = "Failed";
+                    rabbitMsg.SenderId = rabbitMsg.SenderId != null ? rabbitMsg.SenderId : null;
+                    rabbitMsg.SenderName = rabbitMsg.SenderName != null ? rabbitMsg.SenderName : null;
                     // The recipient is passed through as given; ToName is left null.
-                    LstQueue.ToId = to;
-                    LstQueue.ToName = null;
-                    LstQueue.Data = Data;
-                    LstQueue.Detail = Detail;
-                    LstQueue.Created = DateTime.Now.ToUniversalTime();
-                    LstQueue.Contact = Contact;
+                    rabbitMsg.ToId = to;
+                    rabbitMsg.ToName = null;
+                    rabbitMsg.Data = Data;
+                    rabbitMsg.Detail = Detail;
+                    rabbitMsg.Created = DateTime.Now.ToUniversalTime();
+                    rabbitMsg.Contact = Contact;
                 }
                 catch (Exception ex)
                 {
@@ -132,7 +132,7 @@ namespace BrataVel
                 Step = 99;
                 // The empty exchange name selects the default exchange, which routes straight to
                 // the queue whose name equals the routing key.
-                rabbitMQAgent.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, JsonConvert.SerializeObject(LstQueue));
+                rabbitMqAgent.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, JsonConvert.SerializeObject(rabbitMsg));
             }
             catch (Exception ex)
             {
@@ -157,7 +157,7 @@ namespace BrataVel
         private static int CountReconnected = 0;
         private static bool IsRunningReconnect = false;
         private static bool IsConnected = true;
-        private static CancellationTokenSource cancellationTokenSourceReconnnect = new();
+        private static CancellationTokenSource cancellationTokenSourceReconnect = new();
         public static DateTime? LastQrCode = null;
         public static bool IsSendingQrCode = false;
     }

@@ -34,9 +34,9 @@ namespace BrataVel
                 // The agent is created on every call, with the same queue name that the final
                 // publish uses as its routing key. The two must stay identical or the message goes
                 // to a queue nobody declared.
-                var _rabbitMqAgent = new RabbitMQAgent(clientAgent, Account, ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, true, false, false, queueargs);
+                var rabbitMqAgent = new RabbitMQAgent(clientAgent, Account, ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, true, false, false, queueargs);
                 Step = 2;
-                RabbitMsg LstQueue = new RabbitMsg();
+                RabbitMsg rabbitMsg = new RabbitMsg();
                 Campaign Data = new Campaign();
                 CampaignResult Detail = new CampaignResult();
                 CampaignContact Contact = new CampaignContact();
@@ -267,12 +267,12 @@ namespace BrataVel
                                 // When no result comes back, a placeholder JSON with a fixed "not
                                 // found" image and a "0 KB" size is stored, so the inbox still
                                 // shows an entry for the media.
-                                var ImgContact = new Dictionary<string, object>();
-                                ImgContact.Add("Filename", "https://media.example/Inbox/img/image-not-found.jpg");
-                                ImgContact.Add("OriginalName", "File Not Support");
-                                ImgContact.Add("FileSize", "0 KB");
+                                var placeholder = new Dictionary<string, object>();
+                                placeholder.Add("Filename", "https://media.example/Inbox/img/image-not-found.jpg");
+                                placeholder.Add("OriginalName", "File Not Support");
+                                placeholder.Add("FileSize", "0 KB");
 
-                                Detail.Body = JsonConvert.SerializeObject(ImgContact);
+                                Detail.Body = JsonConvert.SerializeObject(placeholder);
                             }
                             break;
                         case "videoMessage":
@@ -313,12 +313,12 @@ namespace BrataVel
                             }
                             else
                             {
-                                var ImgContact = new Dictionary<string, object>();
-                                ImgContact.Add("Filename", "https://media.example/Inbox/img/image-not-found.jpg");
-                                ImgContact.Add("OriginalName", "File Not Support");
-                                ImgContact.Add("FileSize", "0 KB");
+                                var placeholder = new Dictionary<string, object>();
+                                placeholder.Add("Filename", "https://media.example/Inbox/img/image-not-found.jpg");
+                                placeholder.Add("OriginalName", "File Not Support");
+                                placeholder.Add("FileSize", "0 KB");
 
-                                Detail.Body = JsonConvert.SerializeObject(ImgContact);
+                                Detail.Body = JsonConvert.SerializeObject(placeholder);
                             }
                             break;
                         case "documentMessage":
@@ -366,12 +366,12 @@ namespace BrataVel
                             }
                             else
                             {
-                                var ImgContact = new Dictionary<string, object>();
-                                ImgContact.Add("Filename", "https://media.example/Inbox/img/image-not-found.jpg");
-                                ImgContact.Add("OriginalName", "File Not Support");
-                                ImgContact.Add("FileSize", "0 KB");
+                                var placeholder = new Dictionary<string, object>();
+                                placeholder.Add("Filename", "https://media.example/Inbox/img/image-not-found.jpg");
+                                placeholder.Add("OriginalName", "File Not Support");
+                                placeholder.Add("FileSize", "0 KB");
 
-                                Detail.Body = JsonConvert.SerializeObject(ImgContact);
+                                Detail.Body = JsonConvert.SerializeObject(placeholder);
                             }
                             break;
                         case "documentWithCaptionMessage":
@@ -424,12 +424,12 @@ namespace BrataVel
                             }
                             else
                             {
-                                var ImgContact = new Dictionary<string, object>();
-                                ImgContact.Add("Filename", "https://media.example/Inbox/img/image-not-found.jpg");
-                                ImgContact.Add("OriginalName", "File Not Support");
-                                ImgContact.Add("FileSize", "0 KB");
+                                var placeholder = new Dictionary<string, object>();
+                                placeholder.Add("Filename", "https://media.example/Inbox/img/image-not-found.jpg");
+                                placeholder.Add("OriginalName", "File Not Support");
+                                placeholder.Add("FileSize", "0 KB");
 
-                                Detail.Body = JsonConvert.SerializeObject(ImgContact);
+                                Detail.Body = JsonConvert.SerializeObject(placeholder);
                             }
                             break;
                         case "stickerMessage":
@@ -465,14 +465,14 @@ namespace BrataVel
                             }
                             else
                             {
-                                var ImgContact = new Dictionary<string, object>();
+                                var placeholder = new Dictionary<string, object>();
                                 // Stickers use their own placeholder image and leave the name and
                                 // size empty.
-                                ImgContact.Add("Filename", "https://media.example/Inbox/img/sticker-not-support.png");
-                                ImgContact.Add("OriginalName", "");
-                                ImgContact.Add("FileSize", "");
+                                placeholder.Add("Filename", "https://media.example/Inbox/img/sticker-not-support.png");
+                                placeholder.Add("OriginalName", "");
+                                placeholder.Add("FileSize", "");
 
-                                Detail.Body = JsonConvert.SerializeObject(ImgContact);
+                                Detail.Body = JsonConvert.SerializeObject(placeholder);
                             }
                             break;
                         case "contactMessage":
@@ -516,8 +516,8 @@ namespace BrataVel
                                 // then only the first contact's display name. For example, two
                                 // contacts give `["v1","v2"][-<=|[]|=>-]Name1`. This requires at
                                 // least one contact, or contacts[0] throws.
-                                var vcrds = contArMsg.contacts.Select(x => x.vcard);
-                                Data.BodyHtml = JsonConvert.SerializeObject(vcrds) + "[-<=|[]|=>-]" + String.Join(",", new string[] { contArMsg.contacts[0].displayName });
+                                var vcards = contArMsg.contacts.Select(c => c.vcard);
+                                Data.BodyHtml = JsonConvert.SerializeObject(vcards) + "[-<=|[]|=>-]" + String.Join(",", new string[] { contArMsg.contacts[0].displayName });
                             }
                             break;
                         case "audioMessage":
@@ -554,12 +554,12 @@ namespace BrataVel
                             }
                             else
                             {
-                                var ImgContact = new Dictionary<string, object>();
-                                ImgContact.Add("Filename", "https://media.example/Inbox/img/image-not-found.jpg");
-                                ImgContact.Add("OriginalName", "File Not Support");
-                                ImgContact.Add("FileSize", "0 KB");
+                                var placeholder = new Dictionary<string, object>();
+                                placeholder.Add("Filename", "https://media.example/Inbox/img/image-not-found.jpg");
+                                placeholder.Add("OriginalName", "File Not Support");
+                                placeholder.Add("FileSize", "0 KB");
 
-                                Detail.Body = JsonConvert.SerializeObject(ImgContact);
+                                Detail.Body = JsonConvert.SerializeObject(placeholder);
                             }
                             break;
                         case "locationMessage":
@@ -590,8 +590,8 @@ namespace BrataVel
                                 // same.
                                 if (locMsg.jpegThumbnail != null)
                                 {
-                                    var jpg = new ApiHelper();
-                                    var urlImage = await jpg.Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", "image/jpeg", locMsg.jpegThumbnail, message.key.id, true);
+                                    var apiHelper = new ApiHelper();
+                                    var urlImage = await apiHelper.Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", "image/jpeg", locMsg.jpegThumbnail, message.key.id, true);
                                     MsgLokasi.Add("file", urlImage);
                                 }
                                 else
@@ -624,12 +624,12 @@ namespace BrataVel
                                 // The inner catch then stops the product branch before anything is
                                 // written to BodyHtml.
                                 byte[] imageBytes = Convert.FromBase64String(base64String);
-                                var j = new ApiHelper();
-                                var urlImage = await j.Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", mimeType, base64String, "", true);
+                                var apiHelper = new ApiHelper();
+                                var urlImage = await apiHelper.Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", mimeType, base64String, "", true);
                
                                 // The upload reply is parsed as JSON, and its Filename field is
                                 // placed under ChatM.Cfg.BaseUrl + "upload/".
-                                var x = JsonConvert.DeserializeObject<dynamic>(urlImage);
+                                var uploadResult = JsonConvert.DeserializeObject<dynamic>(urlImage);
 
                                 // priceAmount1000 is the price multiplied by 1000. For example,
                                 // "12500000" becomes 12500. double.Parse uses the current culture
@@ -641,7 +641,7 @@ namespace BrataVel
                                 {
                                     Id = pdkMsg.product.productId,
                                     Name = pdkMsg.product.title,
-                                    Image = String.Format("{0}upload/{1}", ChatM.Cfg.BaseUrl, x.Filename),
+                                    Image = String.Format("{0}upload/{1}", ChatM.Cfg.BaseUrl, uploadResult.Filename),
                                     Url = null,
                                     Price = harga.ToString(),
                                     Stock = null,
@@ -671,23 +671,23 @@ namespace BrataVel
 
                                 var msgOrder = new Dictionary<string, dynamic>();
 
-                                var jpg = new ApiHelper();
+                                var apiHelper = new ApiHelper();
                                 // A missing thumbnail is sent as an empty string. An empty reply
                                 // falls back to the placeholder JSON, so "foto" is always present
                                 // in the order JSON.
-                                var ft = await jpg.Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", "image/jpeg", ordMsg.thumbnail ?? "", "", true); //image order, ada type image doang
+                                var ft = await apiHelper.Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", "image/jpeg", ordMsg.thumbnail ?? "", "", true); //image order, ada type image doang
                                 if (ft != "")
                                 {
                                     msgOrder.Add("foto", ft);
                                 }
                                 else
                                 {
-                                    var ImgContact = new Dictionary<string, object>();
-                                    ImgContact.Add("Filename", "https://media.example/Inbox/img/image-not-found.jpg");
-                                    ImgContact.Add("OriginalName", "");
-                                    ImgContact.Add("FileSize", "");
+                                    var placeholder = new Dictionary<string, object>();
+                                    placeholder.Add("Filename", "https://media.example/Inbox/img/image-not-found.jpg");
+                                    placeholder.Add("OriginalName", "");
+                                    placeholder.Add("FileSize", "");
 
-                                    ft = JsonConvert.SerializeObject(ImgContact);
+                                    ft = JsonConvert.SerializeObject(placeholder);
 
                                     msgOrder.Add("foto", ft);
                                 }
@@ -727,9 +727,9 @@ namespace BrataVel
                                 // Only the first native-flow button is read. Its buttonParamsJson
                                 // carries the whole order or status payload, and an empty buttons
                                 // list throws here.
-                                string detail = interMsg.nativeFlowMessage.buttons[0].buttonParamsJson;
+                                string buttonParams = interMsg.nativeFlowMessage.buttons[0].buttonParamsJson;
 
-                                dynamic JDetail = JsonConvert.DeserializeObject<dynamic>(detail);
+                                dynamic JDetail = JsonConvert.DeserializeObject<dynamic>(buttonParams);
 
                                 msgOrder.Add("mata_uang", JDetail.currency);
                                 msgOrder.Add("id_pesanan", JDetail.reference_id);
@@ -741,20 +741,20 @@ namespace BrataVel
                                 switch (message.message.interactiveMessage.nativeFlowMessage.buttons[0].name)
                                 {
                                     case "review_and_pay":
-                                        var jpg = new ApiHelper();
-                                        var ft = await jpg.Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", "image/jpeg", interMsg.header.jpegThumbnail ?? "", "", true); //image order, ada type image doang
+                                        var apiHelper = new ApiHelper();
+                                        var ft = await apiHelper.Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", "image/jpeg", interMsg.header.jpegThumbnail ?? "", "", true); //image order, ada type image doang
                                         if (ft != "")
                                         {
                                             msgOrder.Add("foto", ft);
                                         }
                                         else
                                         {
-                                            var ImgContact = new Dictionary<string, object>();
-                                            ImgContact.Add("Filename", "https://media.example/Inbox/img/image-not-found.jpg");
-                                            ImgContact.Add("OriginalName", "");
-                                            ImgContact.Add("FileSize", "");
+                                            var placeholder = new Dictionary<string, object>();
+                                            placeholder.Add("Filename", "https://media.example/Inbox/img/image-not-found.jpg");
+                                            placeholder.Add("OriginalName", "");
+                                            placeholder.Add("FileSize", "");
 
-                                            ft = JsonConvert.SerializeObject(ImgContact);
+                                            ft = JsonConvert.SerializeObject(placeholder);
 
                                             msgOrder.Add("foto", ft);
                                         }
@@ -903,54 +903,54 @@ namespace BrataVel
                         case "messageContextInfo":
                             // This case reads the poll payload but keeps BodyType.Default. Only
                             // "pollCreationMessageV3" marks a record as a poll.
-                            var messageConti = message.message.pollCreationMessageV3;
-                            if (messageConti != null)
+                            var pollMsg = message.message.pollCreationMessageV3;
+                            if (pollMsg != null)
                             {
-                                var msgContiExt = messageConti.contextInfo;
-                                if (msgContiExt != null)
+                                var pollExt = pollMsg.contextInfo;
+                                if (pollExt != null)
                                 {
-                                    var nsgContieMsg = msgContiExt.QuotedMessage;
-                                    if (nsgContieMsg != null)
+                                    var pollExtMsg = pollExt.QuotedMessage;
+                                    if (pollExtMsg != null)
                                     {
                                         isReply = true;
-                                        Data.BodyText = (message.key.id + "[-|<=IdAlias=>|-]" + messageConti.contextInfo.StanzaId);
+                                        Data.BodyText = (message.key.id + "[-|<=IdAlias=>|-]" + pollMsg.contextInfo.StanzaId);
                                     }
                                 }
 
-                                var msgOrder = new Dictionary<string, dynamic>();
+                                var msgPoll = new Dictionary<string, dynamic>();
 
 
-                                msgOrder.Add("poll_name", messageConti.name);
-                                msgOrder.Add("poll_options", messageConti.options);
-                                msgOrder.Add("poll_selectable_options_count", messageConti.selectableOptionsCount);
-                                Data.BodyHtml = JsonConvert.SerializeObject(msgOrder);
+                                msgPoll.Add("poll_name", pollMsg.name);
+                                msgPoll.Add("poll_options", pollMsg.options);
+                                msgPoll.Add("poll_selectable_options_count", pollMsg.selectableOptionsCount);
+                                Data.BodyHtml = JsonConvert.SerializeObject(msgPoll);
                             }
                             break;
                         case "pollCreationMessageV3":
                             Detail.BodyType = (int)BodyType.PollCreation;
 
-                            var messageContie = message.message.pollCreationMessageV3;
-                            if (messageContie != null)
+                            var pollCreationMsg = message.message.pollCreationMessageV3;
+                            if (pollCreationMsg != null)
                             {
-                                var msgContieExt = messageContie.contextInfo;
-                                if (msgContieExt != null)
+                                var pollCreationExt = pollCreationMsg.contextInfo;
+                                if (pollCreationExt != null)
                                 {
-                                    var nsgContieMsg = msgContieExt.QuotedMessage;
-                                    if (nsgContieMsg != null)
+                                    var pollCreationExtMsg = pollCreationExt.QuotedMessage;
+                                    if (pollCreationExtMsg != null)
                                     {
                                         isReply = true;
-                                        Data.BodyText = (message.key.id + "[-|<=IdAlias=>|-]" + messageContie.contextInfo.StanzaId);
+                                        Data.BodyText = (message.key.id + "[-|<=IdAlias=>|-]" + pollCreationMsg.contextInfo.StanzaId);
                                     }
                                 }
 
-                                var msgOrder = new Dictionary<string, dynamic>();
+                                var msgPoll = new Dictionary<string, dynamic>();
 
 
-                                msgOrder.Add("poll_name", messageContie.name);
-                                msgOrder.Add("poll_options", messageContie.options);
-                                msgOrder.Add("poll_selectable_options_count", messageContie.selectableOptionsCount);
+                                msgPoll.Add("poll_name", pollCreationMsg.name);
+                                msgPoll.Add("poll_options", pollCreationMsg.options);
+                                msgPoll.Add("poll_selectable_options_count", pollCreationMsg.selectableOptionsCount);
 
-                                Data.BodyHtml = JsonConvert.SerializeObject(msgOrder);
+                                Data.BodyHtml = JsonConvert.SerializeObject(msgPoll);
                             }
                             break;
                         default:
@@ -994,28 +994,28 @@ namespace BrataVel
 
                     // Every publish gets a new id from IdGenerator2, even when the same chat
                     // message is processed twice.
-                    LstQueue.Id = IdGenerator2.NextId();
-                    LstQueue.TenantId = ChatM.CurrentUser.TenantId;
-                    LstQueue.Secret = ChatM.CurrentUser.Secret;
-                    LstQueue.Cmd = "Contact";
-                    LstQueue.Source = "InboxCRM";
+                    rabbitMsg.Id = IdGenerator2.NextId();
+                    rabbitMsg.TenantId = ChatM.CurrentUser.TenantId;
+                    rabbitMsg.Secret = ChatM.CurrentUser.Secret;
+                    rabbitMsg.Cmd = "Contact";
+                    rabbitMsg.Source = "InboxCRM";
                     // The sender id is the part of the chat id before '@'.
-                    LstQueue.SenderId = message.id.Split('@')[0]; // contact ID
-                    LstQueue.SenderName = message.pushName;
+                    rabbitMsg.SenderId = message.id.Split('@')[0]; // contact ID
+                    rabbitMsg.SenderName = message.pushName;
                     // ToId falls back to the recipient key hash or the message token, and is
                     // overwritten below when the account has a known user.
-                    LstQueue.ToId = message.message.messageContextInfo?.deviceListMetadata != null ? message.message.messageContextInfo.deviceListMetadata.recipientKeyHash : message.token; //token order
-                    LstQueue.ToName = "";
-                    LstQueue.Data = Data;
-                    LstQueue.Detail = Detail;
+                    rabbitMsg.ToId = message.message.messageContextInfo?.deviceListMetadata != null ? message.message.messageContextInfo.deviceListMetadata.recipientKeyHash : message.token; //token order
+                    rabbitMsg.ToName = "";
+                    rabbitMsg.Data = Data;
+                    rabbitMsg.Detail = Detail;
 
                     bool isExist = _lstUser.ContainsKey(Account.Id.ToString());
                     if (isExist)
                     {
                         // Only the part of the user id before ':' is kept. For example, "123:4@s"
                         // gives "123".
-                        LstQueue.ToId = _lstUser[Account.Id.ToString()].user.id.Split(':')[0];
-                        LstQueue.ToName = _lstUser[Account.Id.ToString()].user.name;
+                        rabbitMsg.ToId = _lstUser[Account.Id.ToString()].user.id.Split(':')[0];
+                        rabbitMsg.ToName = _lstUser[Account.Id.ToString()].user.name;
                     }
 
                     // In groups, the group subject replaces the sender name on both the queue
@@ -1024,13 +1024,13 @@ namespace BrataVel
                     {
                         if (grp.data != null)
                         {
-                            LstQueue.SenderName = grp.data.subject;
+                            rabbitMsg.SenderName = grp.data.subject;
                             Contact.Name = grp.data.subject;
                         }
                     }
 
-                    LstQueue.Created = DateTime.Now.ToUniversalTime();
-                    LstQueue.Contact = Contact;
+                    rabbitMsg.Created = DateTime.Now.ToUniversalTime();
+                    rabbitMsg.Contact = Contact;
                 }
                 catch (Exception ex)
                 {
@@ -1044,13 +1044,13 @@ namespace BrataVel
                 // for edits. The text is Detail.Body, or BodyHtml when the body is null or empty.
                 if (Bot != null && Account.BotActive == 1 && !isGroup && tipeMsg != "editedMessage")
                 {
-                    Inbox.AddMessage(LstQueue.SenderId, LstQueue.SenderName, Detail.Body != null && Detail.Body != "" ? Detail.Body : Data.BodyHtml, "text");
+                    Inbox.AddMessage(rabbitMsg.SenderId, rabbitMsg.SenderName, Detail.Body != null && Detail.Body != "" ? Detail.Body : Data.BodyHtml, "text");
                 }
                 Step = 10;
 
                 // Publishing to the default exchange "" routes by queue name, so the routing key
                 // must equal the name given to RabbitMQAgent above.
-                _rabbitMqAgent.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, JsonConvert.SerializeObject(LstQueue));
+                rabbitMqAgent.BasicPublish("", ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, null, JsonConvert.SerializeObject(rabbitMsg));
 
             }
             catch (Exception ex)

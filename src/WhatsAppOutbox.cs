@@ -56,11 +56,11 @@ namespace BrataVel
             try
             {
                 var akun = ChatM.Accounts.Where(x => x.Id == idAkun).FirstOrDefault();
-                var Sn = $"{akun.Code}-{akun.Id}";
+                var sessionName = $"{akun.Code}-{akun.Id}";
                 lock (LstOutbox)
                 {
                     var json = JsonConvert.SerializeObject(LstOutbox, Formatting.Indented);
-                    File.WriteAllText(ChatM.PathSessions + Sn + ".obsalin", json);
+                    File.WriteAllText(ChatM.PathSessions + sessionName + ".obsalin", json);
                 }
             }
             catch (Exception ex)
@@ -214,23 +214,23 @@ namespace BrataVel
                                 var caption = file.Caption;
                                 // The type is the text after the last dot. With no dot, the whole
                                 // filename becomes the type and goes through the else branch.
-                                var tipes_j = file.Filename.Split('.');
-                                if (tipes_j.Length != 0)
+                                var ext = file.Filename.Split('.');
+                                if (ext.Length != 0)
                                 {
-                                    var tipes = tipes_j[tipes_j.Length - 1];
-                                    if (tipes.ToLowerInvariant() is "png" or "jpg" or "jpeg")
+                                    var extensionFile = ext[ext.Length - 1];
+                                    if (extensionFile.ToLowerInvariant() is "png" or "jpg" or "jpeg")
                                     {
                                         await sendMessage(o.SenderAccountId.ToString(), url, ToId, caption, "image",null, o.CampaigId, o.CampaignResultId);
                                     }
-                                    else if (tipes.ToLowerInvariant() == "mp4")
+                                    else if (extensionFile.ToLowerInvariant() == "mp4")
                                     {
                                         // The part of file.Name before ".mp4" is passed as the
                                         // filename.
-                                        await sendMessage(o.SenderAccountId.ToString(), url, ToId, caption, "video",file.Name.Split("." + tipes)[0], o.CampaigId, o.CampaignResultId);
+                                        await sendMessage(o.SenderAccountId.ToString(), url, ToId, caption, "video",file.Name.Split("." + extensionFile)[0], o.CampaigId, o.CampaignResultId);
                                     }
                                     else
                                     {
-                                        await sendMessage(o.SenderAccountId.ToString(), url, ToId, caption, tipes,file.Name.Split("." + tipes)[0],o.CampaigId, o.CampaignResultId);
+                                        await sendMessage(o.SenderAccountId.ToString(), url, ToId, caption, extensionFile,file.Name.Split("." + extensionFile)[0],o.CampaigId, o.CampaignResultId);
                                     }
                                     SaveOutboxToSessionFile(o.SenderAccountId);
                                     await Task.Delay(2000);
