@@ -32,16 +32,13 @@ namespace BrataVel
             try
             {
                 step = 1;
-                List<RabbitMsg> Messages = new List<RabbitMsg>();
                 step = 2;
-                var RabbitMessage = msg;
                 step = 3;
-                var data = RabbitMessage.Data;
-                var detail = RabbitMessage.Detail;
-                var contact = RabbitMessage.Contact;
+                var data = msg.Data;
+                var detail = msg.Detail;
                 step = 5;
                 List<string> ArrMsg = new List<string>() { detail.Body };
-                List<IdNama> To = new List<IdNama>() { new IdNama(RabbitMessage.ToId, RabbitMessage.ToName) };
+                List<IdNama> To = new List<IdNama>() { new IdNama(msg.ToId, msg.ToName) };
                 List<ObsalinFile> Attachments = new List<ObsalinFile>();
                 var Thumbnail = "";
                 step = 6;
@@ -68,19 +65,19 @@ namespace BrataVel
                 }
 
                 step = 8;
-                if (RabbitMessage.Source == "Campaign")
+                if (msg.Source == "Campaign")
                 {
                     // For campaigns the outbox does the sending. Here only tracking records are
                     // added: one for the body and one per attachment name.
                     Outbox.AddMessage(To, ArrMsg, Attachments, false, data.Id, detail.Id, detail.ProcessBy);
                     ChatM.ListPsnRbtWa.Add(new ListRabbit()
                     {
-                        IdTo = RabbitMessage.ToId,
-                        IdFrom = RabbitMessage.Detail.ProcessBy.ToString(),
-                        IdAgent = (RabbitMessage.Detail.Note == null ? "0" : RabbitMessage.Detail.Note),
+                        IdTo = msg.ToId,
+                        IdFrom = msg.Detail.ProcessBy.ToString(),
+                        IdAgent = (msg.Detail.Note == null ? "0" : msg.Detail.Note),
                         IdPesan = data.Id,
                         Pesan = detail.Body,
-                        dariCRM = (RabbitMessage.Source == "OutboxCRM")
+                        dariCRM = (msg.Source == "OutboxCRM")
                     });
                     if (media.Count() > 0)
                     {
@@ -88,21 +85,21 @@ namespace BrataVel
                         {
                             ChatM.ListPsnRbtWa.Add(new ListRabbit()
                             {
-                                IdTo = RabbitMessage.ToId,
-                                IdFrom = RabbitMessage.Detail.ProcessBy.ToString(),
-                                IdAgent = (RabbitMessage.Detail.Note == null ? "0" : RabbitMessage.Detail.Note),
+                                IdTo = msg.ToId,
+                                IdFrom = msg.Detail.ProcessBy.ToString(),
+                                IdAgent = (msg.Detail.Note == null ? "0" : msg.Detail.Note),
                                 IdPesan = data.Id,
                                 Pesan = m,
-                                dariCRM = (RabbitMessage.Source == "OutboxCRM")
+                                dariCRM = (msg.Source == "OutboxCRM")
                             });
                         }
                     }
                 }
-                else if (RabbitMessage.Source == "BotpressCloud")
+                else if (msg.Source == "BotpressCloud")
                 {
                     // Data.Body holds the chatbot webhook JSON. If it deserializes to null or has
                     // no payload, nothing is sent.
-                    var webhook = JsonConvert.DeserializeObject<ChatM.BotCloudWebhook>(RabbitMessage.Data.Body);
+                    var webhook = JsonConvert.DeserializeObject<ChatM.BotCloudWebhook>(msg.Data.Body);
                     if (webhook != null)
                     {
                         if (webhook.payload != null)
@@ -115,7 +112,7 @@ namespace BrataVel
                                         var image_url = webhook.payload.imageUrl;
                                         if (image_url != null)
                                         {
-                                            await Program.sendMessage(detail.ProcessBy.ToString(), webhook.payload.imageUrl.ToString(), RabbitMessage.ToId, "", "image");
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), webhook.payload.imageUrl.ToString(), msg.ToId, "", "image");
                                         }
                                     }
                                     break;
@@ -130,7 +127,7 @@ namespace BrataVel
                                             string audioName = webhook.payload.audioUrl.ToString();
                                             var ext = audioName.Split('.');
                                             var extensionFile = ext[ext.Length - 1];
-                                            await Program.sendMessage(detail.ProcessBy.ToString(), webhook.payload.audioUrl.ToString(), RabbitMessage.ToId, "", extensionFile);
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), webhook.payload.audioUrl.ToString(), msg.ToId, "", extensionFile);
                                         }
                                     }
                                     break;
@@ -139,7 +136,7 @@ namespace BrataVel
                                         var url = webhook.payload.videoUrl;
                                         if (url != null)
                                         {
-                                            await Program.sendMessage(detail.ProcessBy.ToString(), webhook.payload.videoUrl.ToString(), RabbitMessage.ToId, "", "video");
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), webhook.payload.videoUrl.ToString(), msg.ToId, "", "video");
                                         }
                                     }
                                     break;
@@ -157,7 +154,7 @@ namespace BrataVel
                                                 // For a title "report.pdf", the type is "pdf" and
                                                 // the name sent is "report", the text before the
                                                 // first ".pdf".
-                                                await Program.sendMessage(detail.ProcessBy.ToString(), webhook.payload.fileUrl.ToString(), RabbitMessage.ToId, "", extensionFile, fileTitle.Split($".{extensionFile}")[0]);
+                                                await Program.sendMessage(detail.ProcessBy.ToString(), webhook.payload.fileUrl.ToString(), msg.ToId, "", extensionFile, fileTitle.Split($".{extensionFile}")[0]);
                                             }
                                         }
                                     }
@@ -178,7 +175,7 @@ namespace BrataVel
 
                                         if (resp != "")
                                         {
-                                            await Program.sendMessage(detail.ProcessBy.ToString(), $"{acc.BotName}: \n{resp}", RabbitMessage.ToId, "", "text");
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), $"{acc.BotName}: \n{resp}", msg.ToId, "", "text");
                                         }
                                     }
                                     break;
@@ -187,7 +184,7 @@ namespace BrataVel
                                         var image_url = webhook.payload.imageUrl;
                                         if (image_url != null)
                                         {
-                                            await Program.sendMessage(detail.ProcessBy.ToString(), webhook.payload.imageUrl.ToString(), RabbitMessage.ToId, "", "image");
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), webhook.payload.imageUrl.ToString(), msg.ToId, "", "image");
                                         }
                                     }
                                     break;
@@ -196,12 +193,12 @@ namespace BrataVel
                                         var addr = webhook.payload.address;
                                         var latt = webhook.payload.latitude;
                                         var longg = webhook.payload.longitude;
-                                        if ((addr != null) && (latt != null) && (longg != null))
+                                        if (addr != null && latt != null && longg != null)
                                         {
                                             // The address is required to be present but only
                                             // latitude and longitude go into the link, at zoom 20.
                                             string resp_res = string.Format("https://maps.google.com/maps?q={0},{1}&z=20", webhook.payload.latitude.ToString(), webhook.payload.longitude.ToString());
-                                            await Program.sendMessage(detail.ProcessBy.ToString(), $"{acc.BotName}: {resp_res}", RabbitMessage.ToId, "", "text");
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), $"{acc.BotName}: {resp_res}", msg.ToId, "", "text");
                                         }
                                     }
                                     break;
@@ -221,7 +218,7 @@ namespace BrataVel
                                         }
                                         if (resp != "")
                                         {
-                                            await Program.sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + webhook.payload.text.ToString() + "\n" + resp, RabbitMessage.ToId, "", "text");
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + webhook.payload.text.ToString() + "\n" + resp, msg.ToId, "", "text");
                                         }
                                     }
                                     break;
@@ -239,14 +236,14 @@ namespace BrataVel
                                         }
                                         if (resp != "")
                                         {
-                                            await Program.sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + webhook.payload.text.ToString() + "\n" + resp, RabbitMessage.ToId, "", "text");
+                                            await Program.sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + webhook.payload.text.ToString() + "\n" + resp, msg.ToId, "", "text");
                                         }
                                     }
                                     break;
                                 case "text":
                                     if (webhook.payload.text != null)
                                     {
-                                        await Program.sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + webhook.payload.text.ToString(), RabbitMessage.ToId, "", "text");
+                                        await Program.sendMessage(detail.ProcessBy.ToString(), acc.BotName + ": " + webhook.payload.text.ToString(), msg.ToId, "", "text");
                                     }
                                     break;
                                 default:
@@ -275,36 +272,36 @@ namespace BrataVel
                     // tracking record can be told apart from plain text.
                     if (detail.Body != "") ChatM.ListPsnRbtWa.Add(new ListRabbit()
                     {
-                        IdTo = RabbitMessage.ToId,
-                        IdFrom = RabbitMessage.Detail.ProcessBy.ToString(),
-                        IdAgent = (RabbitMessage.Detail.Note == null ? "0" : (Thumbnail != "" ? RabbitMessage.Detail.Note + "[-{=||=}-]" : RabbitMessage.Detail.Note)),
+                        IdTo = msg.ToId,
+                        IdFrom = msg.Detail.ProcessBy.ToString(),
+                        IdAgent = (msg.Detail.Note == null ? "0" : (Thumbnail != "" ? msg.Detail.Note + "[-{=||=}-]" : msg.Detail.Note)),
                         IdPesan = data.Id,
                         Pesan = (detail.Body == "" ? media.FirstOrDefault() : (Thumbnail != "" ? Thumbnail : detail.Body)),
-                        dariCRM = (RabbitMessage.Source == "OutboxCRM")
+                        dariCRM = (msg.Source == "OutboxCRM")
                     });
 
                     if (media.Count > 0) media.Remove(media.FirstOrDefault());
 
                     if (detail.Body != "")
                     {
-                        await Program.sendMessage(detail.ProcessBy.ToString(), (Thumbnail != "" ? Thumbnail : detail.Body), RabbitMessage.ToId, "", "text", null, 0, 0, data.Name, data.Desc);
+                        await Program.sendMessage(detail.ProcessBy.ToString(), (Thumbnail != "" ? Thumbnail : detail.Body), msg.ToId, "", "text", null, 0, 0, data.Name, data.Desc);
                     }
                     // Clearing the body means the attachment block below runs whenever there are
                     // attachments, after any text has been sent.
                     detail.Body = "";
 
-                    if ((Attachments.Count() > 0 && detail.Body == ""))
+                    if (Attachments.Count() > 0 && detail.Body == "")
                     {
                         // Only one tracking record with the placeholder marker is added for the
                         // whole batch of attachments, not one per file.
                         ChatM.ListPsnRbtWa.Add(new ListRabbit()
                         {
-                            IdTo = RabbitMessage.ToId,
-                            IdFrom = RabbitMessage.Detail.ProcessBy.ToString(),
-                            IdAgent = (RabbitMessage.Detail.Note == null ? "0" : RabbitMessage.Detail.Note),
+                            IdTo = msg.ToId,
+                            IdFrom = msg.Detail.ProcessBy.ToString(),
+                            IdAgent = (msg.Detail.Note == null ? "0" : msg.Detail.Note),
                             IdPesan = data.Id,
                             Pesan = "[-|<=WhatsApp=>|-]",
-                            dariCRM = (RabbitMessage.Source == "OutboxCRM")
+                            dariCRM = (msg.Source == "OutboxCRM")
                         });
 
                         step = 13;
@@ -318,13 +315,13 @@ namespace BrataVel
                                 var extensionFile = ext[ext.Length - 1];
                                 if (extensionFile.ToLowerInvariant() is "png" or "jpg" or "jpeg")
                                 {
-                                    await Program.sendMessage(detail.ProcessBy.ToString(), a.Filename, RabbitMessage.ToId, a.Caption, "image", null, 0, 0, data.Name, data.Desc);
+                                    await Program.sendMessage(detail.ProcessBy.ToString(), a.Filename, msg.ToId, a.Caption, "image", null, 0, 0, data.Name, data.Desc);
                                 }
                                 else if (extensionFile.ToLowerInvariant() == "mp4")
                                 {
                                     // The video name is Name cut at the first ".mp4", so
                                     // "clip.mp4" is sent as "clip".
-                                    await Program.sendMessage(detail.ProcessBy.ToString(), a.Filename, RabbitMessage.ToId, a.Caption, "video", a.Name.Split($".{extensionFile}")[0], 0, 0, data.Name, data.Desc);
+                                    await Program.sendMessage(detail.ProcessBy.ToString(), a.Filename, msg.ToId, a.Caption, "video", a.Name.Split($".{extensionFile}")[0], 0, 0, data.Name, data.Desc);
                                 }
                                 else
                                 {
@@ -333,11 +330,11 @@ namespace BrataVel
                                     // instead.
                                     if (a.Name == "[-|<=WhatsApp=>|-]")
                                     {
-                                        await Program.sendMessage(detail.ProcessBy.ToString(), a.Filename, RabbitMessage.ToId, a.Caption, extensionFile, a.Filename.Split($".{extensionFile}")[0], 0, 0, data.Name, data.Desc);
+                                        await Program.sendMessage(detail.ProcessBy.ToString(), a.Filename, msg.ToId, a.Caption, extensionFile, a.Filename.Split($".{extensionFile}")[0], 0, 0, data.Name, data.Desc);
                                     }
                                     else
                                     {
-                                        await Program.sendMessage(detail.ProcessBy.ToString(), a.Filename, RabbitMessage.ToId, a.Caption, extensionFile, a.Name, 0, 0, data.Name, data.Desc);
+                                        await Program.sendMessage(detail.ProcessBy.ToString(), a.Filename, msg.ToId, a.Caption, extensionFile, a.Name, 0, 0, data.Name, data.Desc);
                                     }
                                 }
                             }

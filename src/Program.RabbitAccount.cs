@@ -673,7 +673,7 @@ namespace BrataVel
                                             msgOrder.Add("foto", foto);
                                         }
 
-                                        JObject Order = (JObject)JDetail.order;
+                                        JObject Order = JDetail.order;
                                         #region "Get diskon"
                                         //Get diskon
                                         if (Order.ContainsKey("discount"))
@@ -926,7 +926,6 @@ namespace BrataVel
                     // When the sender was not found in the user list, message.token is the
                     // fallback sender id.
                     rabbitMsg.SenderId = rabbitMsg.SenderId != null ? rabbitMsg.SenderId : message.token;
-                    rabbitMsg.SenderName = rabbitMsg.SenderName != null ? rabbitMsg.SenderName : null;
                     rabbitMsg.ToId = toName;
                     rabbitMsg.ToName = grp.data != null ? grp.data.subject : null;
                     rabbitMsg.Data = Data;

@@ -26,9 +26,9 @@ namespace BrataVel
                 Step = 4;
                 var argm = new Dictionary<string, object>();
                 // Messages left in this queue expire after ChatM.RabbitExpired.
-                argm.Add("x-message-ttl", (ChatM.RabbitExpired));
-                // The queue name built here must stay identical to the routing key at line 115, or
-                // the record goes to a different queue.
+                argm.Add("x-message-ttl", ChatM.RabbitExpired);
+                // The queue name built here must stay identical to the routing key of the publish
+                // below, or the record goes to a different queue.
                 RabbitMQAgent rabbitMqAgent = new RabbitMQAgent(clientAgent, Account, ChatM.Queue_Web + "-" + ChatM.Cfg.Rabbit_Domain, true, false, false, argm);
 
                 Step = 5;
@@ -113,8 +113,6 @@ namespace BrataVel
                     // for the consumer.
                     rabbitMsg.Cmd = "Account";
                     rabbitMsg.Source = "Failed";
-                    rabbitMsg.SenderId = rabbitMsg.SenderId != null ? rabbitMsg.SenderId : null;
-                    rabbitMsg.SenderName = rabbitMsg.SenderName != null ? rabbitMsg.SenderName : null;
                     // The recipient is passed through as given; ToName is left null.
                     rabbitMsg.ToId = to;
                     rabbitMsg.ToName = null;

@@ -44,7 +44,7 @@ namespace BrataVel
                 bool isReply = false;
                 // A non-null participant on the key is what marks a group message. This flag later
                 // changes the sender name, the Desc field and whether the bot is fed.
-                bool isGroup = message.key.participant != null ? true : false;
+                bool isGroup = message.key.participant != null;
                 Group grp = new Group();
 
                 try
@@ -139,8 +139,7 @@ namespace BrataVel
                                 var extMsg = textMsg.contextInfo;
                                 if (extMsg != null)
                                 {
-                                    var quotedMsg = extMsg.QuotedMessage;
-                                    if (quotedMsg != null)
+                                    if (extMsg.QuotedMessage != null)
                                     {
                                         isReply = true;
                                         Data.BodyText = message.key.id + "[-|<=IdAlias=>|-]" + extMsg.StanzaId;
@@ -157,7 +156,7 @@ namespace BrataVel
                             if (editedMessage != null)
                             {
                                 var ediMsg = editedMessage.message.protocolMessage.editedMessage;
-                                Data.BodyText = (editedMessage.message.protocolMessage.key.id);
+                                Data.BodyText = editedMessage.message.protocolMessage.key.id;
                                 // The first non-null source wins, in this order: plain
                                 // conversation, image caption, video caption, extended text. An
                                 // edit matching none of them leaves Body null.
@@ -178,16 +177,14 @@ namespace BrataVel
                                     var extMsg = ediMsg.extendedTextMessage.contextInfo;
                                     if (extMsg != null)
                                     {
-                                        var quotedMsg = extMsg.QuotedMessage;
-                                        if (quotedMsg != null)
+                                        if (extMsg.QuotedMessage != null)
                                         {
                                             isReply = true;
-                                            Data.BodyText = (editedMessage.message.protocolMessage.key.id + "[-|<=IdAlias=>|-]" + ediMsg.extendedTextMessage.contextInfo.StanzaId);
+                                            Data.BodyText = editedMessage.message.protocolMessage.key.id + "[-|<=IdAlias=>|-]" + ediMsg.extendedTextMessage.contextInfo.StanzaId;
                                         }
                                     }
 
-                                    var ediTextMsg = ediMsg.extendedTextMessage;
-                                    Detail.Body = (ediTextMsg.text);
+                                    Detail.Body = ediMsg.extendedTextMessage.text;
                                 }
                             }
                             break;
@@ -230,11 +227,10 @@ namespace BrataVel
                                 var imgExt = imgMsg.contextInfo;
                                 if (imgExt != null)
                                 {
-                                    var imgExtMsg = imgExt.QuotedMessage;
-                                    if (imgExtMsg != null)
+                                    if (imgExt.QuotedMessage != null)
                                     {
                                         isReply = true;
-                                        Data.BodyText = (message.key.id + "[-|<=IdAlias=>|-]" + imgMsg.contextInfo.StanzaId);
+                                        Data.BodyText = message.key.id + "[-|<=IdAlias=>|-]" + imgMsg.contextInfo.StanzaId;
                                     }
                                 }
                             }
@@ -285,11 +281,10 @@ namespace BrataVel
                                 var vidExt = vidMsg.contextInfo;
                                 if (vidExt != null)
                                 {
-                                    var vidExtMsg = vidExt.QuotedMessage;
-                                    if (vidExtMsg != null)
+                                    if (vidExt.QuotedMessage != null)
                                     {
                                         isReply = true;
-                                        Data.BodyText = (message.key.id + "[-|<=IdAlias=>|-]" + vidMsg.contextInfo.StanzaId);
+                                        Data.BodyText = message.key.id + "[-|<=IdAlias=>|-]" + vidMsg.contextInfo.StanzaId;
                                     }
                                 }
                             }
@@ -330,11 +325,10 @@ namespace BrataVel
                             var docExt = docMsg.contextInfo;
                             if (docExt != null)
                             {
-                                var docExtMsg = docExt.QuotedMessage;
-                                if (docExtMsg != null)
+                                if (docExt.QuotedMessage != null)
                                 {
                                     isReply = true;
-                                    Data.BodyText = (message.key.id + "[-|<=IdAlias=>|-]" + docMsg.contextInfo.StanzaId);
+                                    Data.BodyText = message.key.id + "[-|<=IdAlias=>|-]" + docMsg.contextInfo.StanzaId;
                                 }
                             }
 
@@ -382,11 +376,10 @@ namespace BrataVel
                             var docWithCaptionExt = message.message.documentWithCaptionMessage.message.documentMessage.contextInfo;
                             if (docWithCaptionExt != null)
                             {
-                                var docWithCaptionExtMsg = docWithCaptionExt.QuotedMessage;
-                                if (docWithCaptionExtMsg != null)
+                                if (docWithCaptionExt.QuotedMessage != null)
                                 {
                                     isReply = true;
-                                    Data.BodyText = (message.key.id + "[-|<=IdAlias=>|-]" + docWithCaptionExt.StanzaId);
+                                    Data.BodyText = message.key.id + "[-|<=IdAlias=>|-]" + docWithCaptionExt.StanzaId;
                                 }
                             }
 
@@ -438,11 +431,10 @@ namespace BrataVel
                             var stkExt = stkMsg.contextInfo;
                             if (stkExt != null)
                             {
-                                var stkExtMsg = stkExt.QuotedMessage;
-                                if (stkExtMsg != null)
+                                if (stkExt.QuotedMessage != null)
                                 {
                                     isReply = true;
-                                    Data.BodyText = (message.key.id + "[-|<=IdAlias=>|-]" + stkMsg.contextInfo.StanzaId);
+                                    Data.BodyText = message.key.id + "[-|<=IdAlias=>|-]" + stkMsg.contextInfo.StanzaId;
                                 }
                             }
 
@@ -483,11 +475,10 @@ namespace BrataVel
                                 var cmExt = conMsg.contextInfo;
                                 if (cmExt != null)
                                 {
-                                    var cmExtMsg = cmExt.QuotedMessage;
-                                    if (cmExtMsg != null)
+                                    if (cmExt.QuotedMessage != null)
                                     {
                                         isReply = true;
-                                        Data.BodyText = (message.key.id + "[-|<=IdAlias=>|-]" + conMsg.contextInfo.StanzaId);
+                                        Data.BodyText = message.key.id + "[-|<=IdAlias=>|-]" + conMsg.contextInfo.StanzaId;
                                     }
                                 }
 
@@ -504,11 +495,10 @@ namespace BrataVel
                                 var caExt = contArMsg.contextInfo;
                                 if (caExt != null)
                                 {
-                                    var caExtMsg = caExt.QuotedMessage;
-                                    if (caExtMsg != null)
+                                    if (caExt.QuotedMessage != null)
                                     {
                                         isReply = true;
-                                        Data.BodyText = (message.key.id + "[-|<=IdAlias=>|-]" + contArMsg.contextInfo.StanzaId);
+                                        Data.BodyText = message.key.id + "[-|<=IdAlias=>|-]" + contArMsg.contextInfo.StanzaId;
                                     }
                                 }
 
@@ -527,11 +517,10 @@ namespace BrataVel
                             var audExt = audMsg.contextInfo;
                             if (audExt != null)
                             {
-                                var audExtMsg = audExt.QuotedMessage;
-                                if (audExtMsg != null)
+                                if (audExt.QuotedMessage != null)
                                 {
                                     isReply = true;
-                                    Data.BodyText = (message.key.id + "[-|<=IdAlias=>|-]" + audMsg.contextInfo.StanzaId);
+                                    Data.BodyText = message.key.id + "[-|<=IdAlias=>|-]" + audMsg.contextInfo.StanzaId;
                                 }
                             }
 
@@ -570,11 +559,10 @@ namespace BrataVel
                                 var locExt = locMsg.contextInfo;
                                 if (locExt != null)
                                 {
-                                    var locExtMsg = locExt.QuotedMessage;
-                                    if (locExtMsg != null)
+                                    if (locExt.QuotedMessage != null)
                                     {
                                         isReply = true;
-                                        Data.BodyText = (message.key.id + "[-|<=IdAlias=>|-]" + locMsg.contextInfo.StanzaId);
+                                        Data.BodyText = message.key.id + "[-|<=IdAlias=>|-]" + locMsg.contextInfo.StanzaId;
                                     }
                                 }
 
@@ -590,8 +578,7 @@ namespace BrataVel
                                 // same.
                                 if (locMsg.jpegThumbnail != null)
                                 {
-                                    var apiHelper = new ApiHelper();
-                                    var urlImage = await apiHelper.Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", "image/jpeg", locMsg.jpegThumbnail, message.key.id, true);
+                                    var urlImage = await new ApiHelper().Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", "image/jpeg", locMsg.jpegThumbnail, message.key.id, true);
                                     MsgLokasi.Add("file", urlImage);
                                 }
                                 else
@@ -609,11 +596,10 @@ namespace BrataVel
                                 var pdkExt = pdkMsg.contextInfo;
                                 if (pdkExt != null)
                                 {
-                                    var pdkExtMsg = pdkExt.QuotedMessage;
-                                    if (pdkExtMsg != null)
+                                    if (pdkExt.QuotedMessage != null)
                                     {
                                         isReply = true;
-                                        Data.BodyText = (message.key.id + "[-|<=IdAlias=>|-]" + pdkMsg.contextInfo.StanzaId);
+                                        Data.BodyText = message.key.id + "[-|<=IdAlias=>|-]" + pdkMsg.contextInfo.StanzaId;
                                     }
                                 }
 
@@ -624,8 +610,7 @@ namespace BrataVel
                                 // The inner catch then stops the product branch before anything is
                                 // written to BodyHtml.
                                 byte[] imageBytes = Convert.FromBase64String(base64String);
-                                var apiHelper = new ApiHelper();
-                                var urlImage = await apiHelper.Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", mimeType, base64String, "", true);
+                                var urlImage = await new ApiHelper().Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", mimeType, base64String, "", true);
                
                                 // The upload reply is parsed as JSON, and its Filename field is
                                 // placed under ChatM.Cfg.BaseUrl + "upload/".
@@ -661,21 +646,19 @@ namespace BrataVel
                                 var ordExt = ordMsg.contextInfo;
                                 if (ordExt != null)
                                 {
-                                    var ordExtMsg = ordExt.QuotedMessage;
-                                    if (ordExtMsg != null)
+                                    if (ordExt.QuotedMessage != null)
                                     {
                                         isReply = true;
-                                        Data.BodyText = (message.key.id + "[-|<=IdAlias=>|-]" + ordMsg.contextInfo.StanzaId);
+                                        Data.BodyText = message.key.id + "[-|<=IdAlias=>|-]" + ordMsg.contextInfo.StanzaId;
                                     }
                                 }
 
                                 var msgOrder = new Dictionary<string, dynamic>();
 
-                                var apiHelper = new ApiHelper();
                                 // A missing thumbnail is sent as an empty string. An empty reply
                                 // falls back to the placeholder JSON, so "foto" is always present
                                 // in the order JSON.
-                                var ft = await apiHelper.Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", "image/jpeg", ordMsg.thumbnail ?? "", "", true); //image order, ada type image doang
+                                var ft = await new ApiHelper().Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", "image/jpeg", ordMsg.thumbnail ?? "", "", true); //image order, ada type image doang
                                 if (ft != "")
                                 {
                                     msgOrder.Add("foto", ft);
@@ -714,11 +697,10 @@ namespace BrataVel
                                 var interExt = interMsg.contextInfo;
                                 if (interExt != null)
                                 {
-                                    var interExtMsg = interExt.QuotedMessage;
-                                    if (interExtMsg != null)
+                                    if (interExt.QuotedMessage != null)
                                     {
                                         isReply = true;
-                                        Data.BodyText = (message.key.id + "[-|<=IdAlias=>|-]" + interMsg.contextInfo.StanzaId);
+                                        Data.BodyText = message.key.id + "[-|<=IdAlias=>|-]" + interMsg.contextInfo.StanzaId;
                                     }
                                 }
 
@@ -741,8 +723,7 @@ namespace BrataVel
                                 switch (message.message.interactiveMessage.nativeFlowMessage.buttons[0].name)
                                 {
                                     case "review_and_pay":
-                                        var apiHelper = new ApiHelper();
-                                        var ft = await apiHelper.Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", "image/jpeg", interMsg.header.jpegThumbnail ?? "", "", true); //image order, ada type image doang
+                                        var ft = await new ApiHelper().Base64ToMyObsalinFileAsync("Inbox/UploadFile/ConvertBase64ToFile", "image/jpeg", interMsg.header.jpegThumbnail ?? "", "", true); //image order, ada type image doang
                                         if (ft != "")
                                         {
                                             msgOrder.Add("foto", ft);
@@ -909,11 +890,10 @@ namespace BrataVel
                                 var pollExt = pollMsg.contextInfo;
                                 if (pollExt != null)
                                 {
-                                    var pollExtMsg = pollExt.QuotedMessage;
-                                    if (pollExtMsg != null)
+                                    if (pollExt.QuotedMessage != null)
                                     {
                                         isReply = true;
-                                        Data.BodyText = (message.key.id + "[-|<=IdAlias=>|-]" + pollMsg.contextInfo.StanzaId);
+                                        Data.BodyText = message.key.id + "[-|<=IdAlias=>|-]" + pollMsg.contextInfo.StanzaId;
                                     }
                                 }
 
@@ -935,11 +915,10 @@ namespace BrataVel
                                 var pollCreationExt = pollCreationMsg.contextInfo;
                                 if (pollCreationExt != null)
                                 {
-                                    var pollCreationExtMsg = pollCreationExt.QuotedMessage;
-                                    if (pollCreationExtMsg != null)
+                                    if (pollCreationExt.QuotedMessage != null)
                                     {
                                         isReply = true;
-                                        Data.BodyText = (message.key.id + "[-|<=IdAlias=>|-]" + pollCreationMsg.contextInfo.StanzaId);
+                                        Data.BodyText = message.key.id + "[-|<=IdAlias=>|-]" + pollCreationMsg.contextInfo.StanzaId;
                                     }
                                 }
 

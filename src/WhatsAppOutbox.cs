@@ -108,7 +108,7 @@ namespace BrataVel
                 Step = 8;
                 // For example, with 25 ticks left and detikOutbox 12, the countdown drops to 12.
                 // With 8 ticks left, it stays at 8.
-                if (CounterNextProcess > detikOutbox) CounterNextProcess = (int)detikOutbox;
+                if (CounterNextProcess > detikOutbox) CounterNextProcess = detikOutbox;
             }
             catch (Exception ex)
             {
